@@ -272,7 +272,7 @@ namespace ZenleRix.Model.Resources
                                 throw new Exception(response);
                             }
                         }
-                        else if (Utilities.IsSuspendSyncRequired(response))
+                        else if (Utilities.Utilities.IsSuspendSyncRequired(response))
                         {
                             Log.Information("Suspend sync request received.");
                             return "suspend";
@@ -284,7 +284,7 @@ namespace ZenleRix.Model.Resources
                     }
                     catch (Exception e)
                     {
-                        Utilities.LogDetailedException(e);
+                        Utilities.Utilities.LogDetailedException(e);
                         throw;
                     }
                 }

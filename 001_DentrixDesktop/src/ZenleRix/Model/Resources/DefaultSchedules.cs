@@ -306,7 +306,7 @@ namespace ZenleRix.Model.Resources
         /// Example: 1,201 items with a size of 500 give batches of 500, 500 and 201; empty or null
         /// input gives none.
         /// </summary>
-        private static IEnumerable<List<T>> CreateBatches<T>(List<T>? items, int batchSize)
+        internal static IEnumerable<List<T>> CreateBatches<T>(List<T>? items, int batchSize)
         {
             if (items == null || items.Count == 0)
                 yield break;
@@ -318,7 +318,7 @@ namespace ZenleRix.Model.Resources
         }
 
 
-        private async Task<string> PublishBatches<T>(IEnumerable<List<T>>? batches, string endPoint)
+        internal async Task<string> PublishBatches<T>(IEnumerable<List<T>>? batches, string endPoint)
         {
             if (batches == null)
                 return "1";

@@ -38,7 +38,7 @@ public static class Utilities
     /// <param name="response"> response </param>
     /// <param name="isPracticeResponse"> practice response </param>
     /// <returns> true if the response contains the required key, false otherwise. </returns>
-    public static bool IsSuspendSyncRequired(string response, bool isPracticeResponse = false)
+    public static bool IsSuspendSyncRequired(this string response, bool isPracticeResponse = false)
     {
         try
         {

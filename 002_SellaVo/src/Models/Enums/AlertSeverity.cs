@@ -1,0 +1,8 @@
+namespace SellaVo.Models.Enums;
+
+public enum AlertSeverity
+{
+    Info,
+    High,
+    Critical
+}

@@ -1,0 +1,7 @@
+namespace SellaVo.Models.Enums;
+
+public enum AlertType
+{
+    UpdateFailed,
+    PatchApplied
+}

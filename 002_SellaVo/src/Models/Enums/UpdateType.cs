@@ -1,0 +1,6 @@
+namespace SellaVo.Models.Enums;
+
+public enum UpdateType
+{
+    Patch
+}

@@ -1,0 +1,8 @@
+namespace SellaVo.Services.Diagnostics;
+
+/// <summary>
+/// Registered by Program; nothing calls it yet.
+/// </summary>
+public sealed class SystemDiagnosticsCollector
+{
+}
