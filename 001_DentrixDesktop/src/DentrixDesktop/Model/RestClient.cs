@@ -19,7 +19,7 @@ namespace DentrixDesktop.Model
 
         public RestClient()
         {
-            api = "https://app.clinic-cloud.example/api/v1/selnevik/";
+            api = ZenleRix.Properties.Settings.Default.apiBaseUrl;
             endPoint = string.Empty;
             error = new Error();
         }

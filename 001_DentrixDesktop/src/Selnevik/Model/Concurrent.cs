@@ -69,7 +69,7 @@ namespace Selnevik.Model
 
                 string latestVersion = string.Empty;
            
-                latestVersion = (await Utilities.GetWithRetryAsync($"https://updates.example/service/update-via-msi/version.txt")).Trim();
+                latestVersion = (await Utilities.GetWithRetryAsync(ZenleRix.Properties.Settings.Default.versionUrl)).Trim();
                
                 // Resource names are split on commas without trimming, so "patients, appointments"
                 // yields " appointments", which matches no case and is skipped.

@@ -153,7 +153,7 @@ namespace ZenleRix.Model.Resources
             var query = "call admin.sp_getoperatoryschedule(?)";
             // The id is passed as a bound parameter to the "?" placeholder rather than joined into
             // the text.
-            var resp = _dbAdapter.executeSqlWithParams(query, "operatory_default_schedules", "@operatoryId", operatoryId);
+            var resp = _dbAdapter.executeSqlWithParams(query, "operatory_default_schedules", (System.Data.Odbc.OdbcType.VarChar, (object)operatoryId));
             return ExtractRows(resp, "operatory_default_schedules");
         }
 
