@@ -3,7 +3,8 @@
 # to $DENTRIX_STUB_RUN/env (source it): the practice database (PostgreSQL behind the dialect
 # proxy), the cloud API / update server stand-in on 127.0.0.1:$DENTRIX_API_PORT, Xvfb for
 # BS_Auth's dialog, the Dentrix.API.dll stand-in and the Dentrix registry value BS_Auth reads,
-# and stubs/bin (schtasks, the BS_Auth launcher, msiexec.exe) first on PATH.
+# and stubs/bin (schtasks, the BS_Auth launcher, msiexec.exe) first on PATH. With
+# DENTRIX_STUB_RESET=1 the database and the API's data start empty.
 # Run it after the solution is built (BS_Auth's output folder receives Dentrix.API.dll).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -27,7 +28,7 @@ odbc=$(bash "$here/db/start-db.sh")
 
 api_data=$run/api
 if [ -f "$run/api.pid" ]; then kill "$(cat "$run/api.pid")" 2>/dev/null || true; sleep 0.5; fi
-rm -rf "$api_data"
+[ "${DENTRIX_STUB_RESET:-0}" = 1 ] && rm -rf "$api_data"
 api_dll=$here/api/bin/Debug/net10.0/ApiStub.dll
 [ -f "$api_dll" ] || dotnet build "$here/api/ApiStub.csproj" -v q -nologo >/dev/null
 nohup dotnet "$api_dll" --urls "http://127.0.0.1:$api_port" --data "$api_data" >"$run/api.log" 2>&1 &

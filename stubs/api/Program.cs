@@ -91,7 +91,7 @@ api.MapMethods("/practice/complete", new[] { "PUT", "PATCH" }, () =>
     return SuspendAnswer();
 });
 api.MapPost("/practice/alert", SuspendAnswer);
-api.MapPost("/data/{resource}", (string resource) => SuspendAnswer());
+api.MapPost("/data/{**resource}", (string resource) => SuspendAnswer());
 api.MapPost("/practice/link", async (HttpRequest request) =>
 {
     var body = await JsonNode.ParseAsync(request.Body);

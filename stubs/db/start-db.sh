@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in for the Dentrix practice database: starts PostgreSQL (as the postgres user, on
 # 127.0.0.1:$DENTRIX_PG_PORT, trust auth, data under $DENTRIX_STUB_RUN), loads the admin schema into a
-# fresh "dentrix" database, starts the dialect proxy on $DENTRIX_DB_PORT, and prints the ODBC
+# fresh "dentrix" database (when there is none, or with DENTRIX_STUB_RESET=1), starts the dialect proxy on $DENTRIX_DB_PORT, and prints the ODBC
 # connection string that reaches the database through the proxy.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -26,8 +26,10 @@ if ! runuser -u postgres -- "$bin/pg_ctl" -D "$pg" status >/dev/null 2>&1; then
     -o "-p $pg_port -k $run -c listen_addresses=127.0.0.1" start >/dev/null
 fi
 psql_() { PGOPTIONS="-c client_min_messages=warning" psql -h 127.0.0.1 -p "$pg_port" -U postgres -v ON_ERROR_STOP=1 -q "$@"; }
-psql_ -d postgres -c "DROP DATABASE IF EXISTS dentrix WITH (FORCE)" -c "CREATE DATABASE dentrix" >/dev/null
-psql_ -d dentrix -f "$here/schema.sql" >/dev/null 2>&1 || psql_ -d dentrix -f "$here/schema.sql" >&2
+if [ "${DENTRIX_STUB_RESET:-0}" = 1 ] || ! psql_ -d dentrix -c "select 1 from admin.v_patients limit 1" >/dev/null 2>&1; then
+  psql_ -d postgres -c "DROP DATABASE IF EXISTS dentrix WITH (FORCE)" -c "CREATE DATABASE dentrix" >/dev/null
+  psql_ -d dentrix -f "$here/schema.sql" >/dev/null
+fi
 
 if [ -f "$run/proxy.pid" ] && kill -0 "$(cat "$run/proxy.pid")" 2>/dev/null; then :; else
   nohup python3 "$here/dialect_proxy.py" "$db_port" "$pg_port" >"$run/proxy.log" 2>&1 &
