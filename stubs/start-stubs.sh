@@ -31,14 +31,14 @@ if [ -f "$run/api.pid" ]; then kill "$(cat "$run/api.pid")" 2>/dev/null || true;
 [ "${DENTRIX_STUB_RESET:-0}" = 1 ] && rm -rf "$api_data"
 api_dll=$here/api/bin/Debug/net10.0/ApiStub.dll
 [ -f "$api_dll" ] || dotnet build "$here/api/ApiStub.csproj" -v q -nologo >/dev/null
-nohup dotnet "$api_dll" --urls "http://127.0.0.1:$api_port" --data "$api_data" >"$run/api.log" 2>&1 &
+setsid nohup dotnet "$api_dll" --urls "http://127.0.0.1:$api_port" --data "$api_data" >"$run/api.log" 2>&1 &
 echo $! >"$run/api.pid"
 api=http://127.0.0.1:$api_port
 for _ in $(seq 100); do curl -s -o /dev/null "$api/files/none" && break; sleep 0.2; done
 mkdir -p "$api_data/files/service/update-via-msi"
 
 if ! xdpyinfo -display :99 >/dev/null 2>&1 && ! pgrep -x Xvfb >/dev/null; then
-  nohup Xvfb :99 -screen 0 1280x800x24 >"$run/xvfb.log" 2>&1 &
+  setsid nohup Xvfb :99 -screen 0 1280x800x24 >"$run/xvfb.log" 2>&1 &
 fi
 
 bs_auth=$top/003_BSAuth/bin/Debug/net48

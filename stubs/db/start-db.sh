@@ -32,7 +32,7 @@ if [ "${DENTRIX_STUB_RESET:-0}" = 1 ] || ! psql_ -d dentrix -c "select 1 from ad
 fi
 
 if [ -f "$run/proxy.pid" ] && kill -0 "$(cat "$run/proxy.pid")" 2>/dev/null; then :; else
-  nohup python3 "$here/dialect_proxy.py" "$db_port" "$pg_port" >"$run/proxy.log" 2>&1 &
+  setsid nohup python3 "$here/dialect_proxy.py" "$db_port" "$pg_port" >"$run/proxy.log" 2>&1 &
   echo $! >"$run/proxy.pid"
   for _ in $(seq 50); do (echo >/dev/tcp/127.0.0.1/"$db_port") 2>/dev/null && break; sleep 0.1; done
 fi

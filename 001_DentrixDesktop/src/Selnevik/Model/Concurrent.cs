@@ -195,15 +195,15 @@ namespace Selnevik.Model
                         return iclaim;
 
                     case "delete_ledger_transactions":
-                        var dlr = await new LedgerDelete().fetchLedgerDelete();
+                        var dlr = await new LedgerDelete().fetchLedgerDelete(null, true);
                         return dlr;
 
                     case "delete_treatments":
-                        var dtr = await new TreatmentDelete().fetchTreatmentDelete();
+                        var dtr = await new TreatmentDelete().fetchTreatmentDelete(null, true);
                         return dtr;
 
                     case "delete_appointments":
-                        var dapp = await new AppointmentDelete().fetchAppointmentDelete();
+                        var dapp = await new AppointmentDelete().fetchAppointmentDelete(null, true);
                         return dapp;
                 }
                 return "-1";
