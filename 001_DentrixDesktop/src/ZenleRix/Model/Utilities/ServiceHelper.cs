@@ -11,9 +11,9 @@ public static class ServiceHelper
     /// </summary>
     public static string RestartService(string serviceName)
     {
-        ServiceController serviceController = new ServiceController(serviceName);
         try
         {
+            ServiceController serviceController = new ServiceController(serviceName);
             // Only a running service is stopped first; a stopped one is just started.
             if (serviceController.Status == ServiceControllerStatus.Running)
             {
