@@ -95,8 +95,10 @@ CREATE FUNCTION admin.sp_getoperatoryschedule(op text) RETURNS SETOF admin.opera
 CREATE FUNCTION admin.dtx_error(code int, message text) RETURNS void LANGUAGE plpgsql
   AS $$ BEGIN RAISE EXCEPTION '[%] %', code, message; END $$;
 
-CREATE FUNCTION admin.xml_text(doc xml, name text) RETURNS text LANGUAGE sql
-  AS $$ SELECT nullif((xpath('/*/' || name || '/text()', doc))[1]::text, '') $$;
+-- The text of one element, with the XML escapes undone.
+CREATE FUNCTION admin.xml_text(doc xml, name text) RETURNS text LANGUAGE sql AS $$
+  SELECT nullif(replace(replace(replace(replace(replace((xpath('/*/' || name || '/text()', doc))[1]::text,
+    '&lt;', '<'), '&gt;', '>'), '&quot;', '"'), '&apos;', ''''), '&amp;', '&'), '') $$;
 
 CREATE FUNCTION admin.sp_createpatient(doc text) RETURNS TABLE (patient_id int, patient_guid varchar) LANGUAGE plpgsql AS $$
 DECLARE x xml := doc::xml; new_id int; prov text := admin.xml_text(x, 'ProviderId');
