@@ -49,7 +49,7 @@ public class ServiceTests
     public void SessionCheckFindsAndEndsAProcessByName()
     {
         var probe = Path.Combine(Path.GetTempPath(), "dtxprobe");
-        File.Copy("/bin/sleep", probe, true);
+        if (!File.Exists(probe)) File.Copy("/bin/sleep", probe);
         using var process = Process.Start(probe, "60");
 
         Assert.True(SessionCheck.IsAppRunning("dtxprobe"));

@@ -115,7 +115,24 @@ app.MapPut("/{bucket}/{**key}", async (string bucket, string key, HttpRequest re
     var target = Path.GetFullPath(Path.Combine(data, "s3", bucket, key));
     if (!target.StartsWith(Path.Combine(data, "s3"))) return Results.BadRequest();
     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-    await using (var file = File.Create(target)) await request.Body.CopyToAsync(file);
+    using var body = new MemoryStream();
+    await request.Body.CopyToAsync(body);
+    var bytes = body.ToArray();
+    // A body signed in chunks ("aws-chunked") is "size;chunk-signature=...\r\n<data>\r\n" repeated.
+    if (request.Headers["x-amz-content-sha256"].ToString().StartsWith("STREAMING-"))
+    {
+        var content = new MemoryStream();
+        for (var at = 0; ;)
+        {
+            var lineEnd = Array.IndexOf(bytes, (byte)'\n', at);
+            var size = Convert.ToInt32(Encoding.ASCII.GetString(bytes, at, lineEnd - at).Split(';')[0].Trim(), 16);
+            if (size == 0) break;
+            content.Write(bytes, lineEnd + 1, size);
+            at = lineEnd + 1 + size + 2;
+        }
+        bytes = content.ToArray();
+    }
+    await File.WriteAllBytesAsync(target, bytes);
     return Results.Ok();
 });
 
