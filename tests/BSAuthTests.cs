@@ -27,7 +27,7 @@ public class BSAuthTests
     /// <summary>
     /// Presses Enter in BS_Auth's link dialog once it shows on the Xvfb display.
     /// </summary>
-    private static async Task ApproveLinkDialog()
+    internal static async Task ApproveLinkDialog()
     {
         for (var i = 0; i < 60; i++)
         {
@@ -124,5 +124,38 @@ public class BSAuthTests
         var row = Assert.Single(Stubs.Query("select entity_id, full_path, document_category, note_text from admin.documents"));
         Assert.Equal(file, row["full_path"]);
         Assert.Equal("left side", row["note_text"]);
+    }
+}
+
+public class WorkerTests
+{
+    [Fact]
+    public async Task AfterA401TheWorkerGetsNewCredentialsAndWaitsTheRetryInterval()
+    {
+        Stubs.Reset();
+        Settings.Default["webSocketUrl"] = "ws://127.0.0.1:9/cable";
+        Settings.Default.logoutRetryInterval = 600000;
+        var old = Settings.Default.authToken;
+        var tokens = Path.Combine(Stubs.ApiData, "tokens.txt");
+        var issued = File.ReadAllText(tokens);
+        File.WriteAllText(tokens, "");
+        using var host = Program.CreateHostBuilder(Array.Empty<string>()).Build();
+        try
+        {
+            var approve = BSAuthTests.ApproveLinkDialog();
+            await host.StartAsync();
+            await approve;
+            for (var i = 0; i < 120 && (Settings.Default.authToken == "" || Settings.Default.authToken == old); i++) await Task.Delay(250);
+            await Task.Delay(5000);
+            await host.StopAsync();
+
+            Assert.Single(Stubs.Received("POST", "practice/link"));
+            Assert.Equal(File.ReadAllLines(tokens).Last(), Settings.Default.authToken);
+            Assert.Single(Stubs.Received("GET", "practice"));
+        }
+        finally
+        {
+            File.AppendAllText(tokens, issued);
+        }
     }
 }

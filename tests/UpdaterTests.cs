@@ -70,8 +70,9 @@ public class UpdaterTests
         using var other = MakeCa("CN=Other Root");
         var crl = new CertificateRevocationListBuilder().Build(root, 1, DateTimeOffset.UtcNow.AddDays(7), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         Directory.CreateDirectory(Path.Combine(Stubs.ApiData, "files/tls"));
-        File.WriteAllBytes(Path.Combine(Stubs.ApiData, "files/tls/root.crl"), crl);
-        using var leaf = MakeLeaf(root, "CN=good.test", Stubs.ApiUrl + "/files/tls/root.crl");
+        var crlName = $"tls/{Guid.NewGuid():N}.crl";
+        File.WriteAllBytes(Path.Combine(Stubs.ApiData, "files", crlName), crl);
+        using var leaf = MakeLeaf(root, "CN=good.test", Stubs.ApiUrl + "/files/" + crlName);
         using var stray = MakeLeaf(other, "CN=stray.test", null);
 
         var pem = Path.GetTempFileName();
