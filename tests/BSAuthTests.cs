@@ -59,42 +59,26 @@ public class BSAuthTests
     public async Task ApprovedLinkStoresTheIssuedToken()
     {
         Stubs.Reset();
-        var before = Settings.Default.authToken;
         Settings.Default.authToken = "";
-        try
-        {
-            var approve = ApproveLinkDialog();
-            Assert.Equal("SUCCESS", await BSAuthClient.InitializeCredentialsAsync(CancellationToken.None));
-            await approve;
 
-            Assert.Equal(File.ReadAllLines(Path.Combine(Stubs.ApiData, "tokens.txt")).Last(), Settings.Default.authToken);
-            Assert.Single(Stubs.Received("POST", "practice/link"));
-        }
-        finally
-        {
-            Settings.Default.authToken = before;
-            Settings.Default.Save();
-        }
+        var approve = ApproveLinkDialog();
+        Assert.Equal("SUCCESS", await BSAuthClient.InitializeCredentialsAsync(CancellationToken.None));
+        await approve;
+
+        Assert.Equal(File.ReadAllLines(Path.Combine(Stubs.ApiData, "tokens.txt")).Last(), Settings.Default.authToken);
+        Assert.Single(Stubs.Received("POST", "practice/link"));
     }
 
     [Fact]
     public async Task UnansweredOrUnnamedLinkIsRefused()
     {
         Stubs.Reset();
-        var before = Settings.Default.authToken;
         Settings.Default.authToken = "";
-        try
-        {
-            Assert.Equal("Error: TimedOut", await BSAuthClient.InitializeCredentialsAsync(CancellationToken.None));
-            Stubs.SetPractice(p => p["title"] = " ");
-            Assert.Equal("Error: Error", await BSAuthClient.InitializeCredentialsAsync(CancellationToken.None));
-            Assert.Equal("", Settings.Default.authToken);
-        }
-        finally
-        {
-            Settings.Default.authToken = before;
-            Settings.Default.Save();
-        }
+
+        Assert.Equal("Error: TimedOut", await BSAuthClient.InitializeCredentialsAsync(CancellationToken.None));
+        Stubs.SetPractice(p => p["title"] = " ");
+        Assert.Equal("Error: Error", await BSAuthClient.InitializeCredentialsAsync(CancellationToken.None));
+        Assert.Equal("", Settings.Default.authToken);
     }
 
     [Fact]

@@ -142,7 +142,7 @@ insert into admin.refacts (refid, refbytype, refactstype, refactdate, patid) val
     /// </summary>
     public static List<JsonNode> Received(string method, string path) =>
         Directory.GetFiles(Path.Combine(ApiData, "requests"), $"*_{method}_api_v1_selnevik_{path.Replace('/', '_')}.json")
-            .Order().Select(f => JsonNode.Parse(File.ReadAllText(f))).ToList();
+            .Order().Select(f => File.ReadAllText(f) is { Length: > 0 } body ? JsonNode.Parse(body) : null).ToList();
 
     /// <summary>
     /// Every record posted to data/{resource}, across its batches.

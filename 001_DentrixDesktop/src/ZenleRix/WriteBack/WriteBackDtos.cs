@@ -68,17 +68,11 @@ namespace ZenleRix.WriteBack
         public int StatusDefinitionId { get; set; }
     }
 
-    public class AppointmentDeleteResult
+    public class AppointmentDeleteResult : AppointmentResult
     {
-        public bool Success { get; set; }
-        public string Message { get; set; }
-        public string AppointmentId { get; set; }
     }
 
-    public class AppointmentBreakResult
+    public class AppointmentBreakResult : AppointmentResult
     {
-        public bool Success { get; set; }
-        public string Message { get; set; }
-        public string AppointmentId { get; set; }
     }
 }
