@@ -34,10 +34,12 @@ api_dll=$here/api/bin/Debug/net10.0/ApiStub.dll
 setsid nohup dotnet "$api_dll" --urls "http://127.0.0.1:$api_port" --data "$api_data" >"$run/api.log" 2>&1 &
 echo $! >"$run/api.pid"
 api=http://127.0.0.1:$api_port
-for _ in $(seq 100); do curl -s -o /dev/null "$api/files/none" && break; sleep 0.2; done
+for _ in $(seq 100); do (echo >/dev/tcp/127.0.0.1/"$api_port") 2>/dev/null && break; sleep 0.2; done
 mkdir -p "$api_data/files/service/update-via-msi"
+version_file=$api_data/files/service/update-via-msi/version.txt
+[ -f "$version_file" ] || echo 1.0.0.0 >"$version_file"
 
-if ! xdpyinfo -display :99 >/dev/null 2>&1 && ! pgrep -x Xvfb >/dev/null; then
+if ! pgrep -x Xvfb >/dev/null; then
   setsid nohup Xvfb :99 -screen 0 1280x800x24 >"$run/xvfb.log" 2>&1 &
 fi
 
