@@ -34,6 +34,20 @@ public class ServiceTests
     }
 
     [Fact]
+    public void SavedCredentialsAreCheckedWithoutWritingThemToTheLog()
+    {
+        Stubs.Reset();
+        using var log = new FileStream(Path.Combine(Environment.GetEnvironmentVariable("DENTRIX_STUB_RUN")!, "tests.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        log.Seek(0, SeekOrigin.End);
+
+        Assert.True(RememberMe.savedCredentails());
+
+        var text = new StreamReader(log).ReadToEnd();
+        Assert.DoesNotContain(Settings.Default.authToken, text);
+        Assert.DoesNotContain(Settings.Default.connectionString, text);
+    }
+
+    [Fact]
     public void ConfigFileFixerLeavesAFileItCannotParseAsItWas()
     {
         var path = Path.GetTempFileName();

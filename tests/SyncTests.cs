@@ -1,5 +1,7 @@
+using System.Globalization;
 using DentrixDesktop.Model;
 using Selnevik.Model;
+using ZenleRix.Model.Resources;
 using ZenleRix.Properties;
 
 namespace Tests;
@@ -53,6 +55,91 @@ update admin.v_appt_book_events set modified_time_stamp = '2020-01-01'; update a
         var ids = Stubs.Posted("patients").Select(p => (int)p!["id"]).ToList();
         Assert.Equal(5001, ids.Distinct().Count());
         Assert.Equal(5001, Settings.Default.patients);
+    }
+
+    [Fact]
+    public async Task ClaimsPagePastABatchThatEndsInsideADate()
+    {
+        Stubs.Reset();
+        MessageBroadcast.refresher = new Refresher(null) { dataProvider = "selnevik" };
+        Stubs.Sql("insert into admin.v_claim_summary (claim_guid, date_claim, insurance_carrier_id, date_received, date_sent) " +
+                  "select 'm-' || lpad(n::text, 4, '0'), current_date - (n < 4999)::int, 1, current_date, current_date from generate_series(1, 5001) n");
+
+        Assert.Equal("1", await new InsuranceClaim().fetchInsuranceClaims(null, "0"));
+
+        Assert.Equal(5002, Stubs.Posted("insurance_claims").Select(c => (string)c!["id"]).Distinct().Count());
+    }
+
+    private static async Task<string> Finishes(Task<string> fetch)
+    {
+        Assert.Same(fetch, await Task.WhenAny(fetch, Task.Delay(TimeSpan.FromSeconds(30))));
+        return await fetch;
+    }
+
+    [Fact]
+    public async Task RowsTheDatabaseCannotReadAreAlertedAndTheFetchEndsInEitherMode()
+    {
+        Stubs.Reset();
+        MessageBroadcast.refresher = new Refresher(null) { dataProvider = "selnevik" };
+        const string since = "01/01/2020 12:00:00 AM";
+        var yesterday = DateTime.Today.AddDays(-1).ToString(CultureInfo.InvariantCulture);
+        var cases = new (string table, string condition, string error, Func<string, Task<string>> fetch)[]
+        {
+            ("v_patients", "patient_id = 1", "Overflow/Underflow", t => new Patient().fetchPatients(t, 0)),
+            ("v_appt", "appointment_id = 1", "Overflow/Underflow", t => new Appointment().fetchAppointments(t, 0)),
+            ("v_insurance_plans", "ins_id = 1", "Overflow/Underflow", t => new InsuranceCarrier().fetchInsuranceCarriers(t, 0)),
+            ("v_proclog", "procid > 0", "Overflow/Underflow", t => new Treatment().fetchTreatments(t, 0)),
+            ("v_proclog", "procid > 0", "Overflow/Underflow", t => new LedgerTransaction().fetchLedgerTransactions(t, 0)),
+            ("v_proclog", "procid > 0", "Overflow/Underflow", t => new Adjustment().fetchAdjustmentTransactions(t, 0)),
+            ("v_referral", "ref_id = 1", "Overflow/Underflow", t => new PatientReferralSources().fetchPatientReferralSources(t, 0)),
+            ("refacts", "refactsid = 1", "Overflow/Underflow", t => new PatientReferrals().fetchPatientReferrals(t, 0)),
+            ("v_claim_summary", "claim_guid = 'c-1'", "[22828] Data error", t => new InsuranceClaim().fetchInsuranceClaims(t, yesterday)),
+            ("v_timeclockpunches", "attach2id = 'ST1'", "[22828] Data error", t => new TimeClockPunch().fetchTimeClockPunches(t, yesterday)),
+        };
+        foreach (var (table, condition, error, fetch) in cases)
+        {
+            using (Stubs.FailRows(table, condition, error))
+            {
+                foreach (var timeStamp in new[] { null, since })
+                {
+                    var alerts = Stubs.Received("POST", "practice/alert").Count;
+                    Assert.Equal("1", await Finishes(Task.Run(() => fetch(timeStamp))));
+                    Assert.True(Stubs.Received("POST", "practice/alert").Count > alerts, $"{table} at {timeStamp} was not alerted");
+                }
+            }
+        }
+    }
+
+    [Fact]
+    public async Task AppointmentDeletesStopWhenAFutureMonthAsksToSuspend()
+    {
+        Stubs.Reset();
+        MessageBroadcast.refresher = new Refresher(null);
+        Stubs.Sql("update admin.v_appt set appointment_date = date_trunc('month', current_date) + interval '1 month'");
+        Stubs.SetPractice(p => p["selnevik_tmp_suspend"] = true);
+
+        Assert.Equal("suspend", await new AppointmentDelete().fetchAppointmentDelete(DateTime.Now.ToString(CultureInfo.InvariantCulture)));
+        Assert.Single(Stubs.Received("POST", "data/appointments/bulk_delete"));
+    }
+
+    [Fact]
+    public async Task TheStartTimeIsPublishedOnAMachineWithAnotherDateCulture()
+    {
+        Stubs.Reset();
+        MessageBroadcast.refresher = new Refresher(null);
+        Settings.Default.lastExecutingModelNo = 19;
+        Settings.Default.LastDeletableRunDate = DateTime.Today;
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+        try
+        {
+            Assert.Equal("1", await new Data(null).Sync(null));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        Assert.NotNull(Stubs.Practice()["last_sync"]);
     }
 
     [Fact]

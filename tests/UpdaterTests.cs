@@ -64,7 +64,7 @@ public class UpdaterTests
     }
 
     [Fact]
-    public void TlsAcceptsOnlyChainsThroughTheBundledCasAndSuppressesRepeats()
+    public void TlsAcceptsOnlyChainsThroughTheBundledCasForTheRightHostAndOnRepeats()
     {
         using var root = MakeCa("CN=Stand-in Root");
         using var other = MakeCa("CN=Other Root");
@@ -88,8 +88,9 @@ public class UpdaterTests
         try
         {
             var client = "tls-" + Guid.NewGuid();
-            Assert.True(TlsValidationLogger.LogAndDecide(new object(), leaf, null, SslPolicyErrors.RemoteCertificateNameMismatch, client, extraCAs));
-            Assert.False(TlsValidationLogger.LogAndDecide(new object(), leaf, null, SslPolicyErrors.RemoteCertificateNameMismatch, client, extraCAs));
+            Assert.True(TlsValidationLogger.LogAndDecide(new object(), leaf, null, SslPolicyErrors.RemoteCertificateChainErrors, client, extraCAs));
+            Assert.True(TlsValidationLogger.LogAndDecide(new object(), leaf, null, SslPolicyErrors.RemoteCertificateChainErrors, client, extraCAs));
+            Assert.False(TlsValidationLogger.LogAndDecide(new object(), leaf, null, SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch, client, extraCAs));
             Assert.False(TlsValidationLogger.LogAndDecide(new object(), stray, null, SslPolicyErrors.RemoteCertificateChainErrors, client, extraCAs));
             Assert.True(TlsValidationLogger.LogAndDecide(new object(), stray, null, SslPolicyErrors.None, client, extraCAs));
         }

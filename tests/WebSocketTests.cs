@@ -75,6 +75,21 @@ public class WebSocketTests
     }
 
     [Fact]
+    public async Task DisconnectEndsTheConnectionWithoutReconnecting()
+    {
+        Stubs.Reset();
+        var clients = (await Send(new { message = "ping_probe" }))["clients"]!.GetValue<int>();
+        var client = new WebSocketClient(Settings.Default.webSocketUrl);
+        var connection = Task.Run(client.Connect);
+        for (var i = 0; i < 100 && (await Send(new { message = "ping_probe" }))["clients"]!.GetValue<int>() == clients; i++)
+            await Task.Delay(200);
+
+        await client.Disconnect();
+
+        Assert.Same(connection, await Task.WhenAny(connection, Task.Delay(TimeSpan.FromSeconds(20))));
+    }
+
+    [Fact]
     public async Task ImportDocumentsGoThroughBSAuthIntoTheDatabase()
     {
         Stubs.Reset();

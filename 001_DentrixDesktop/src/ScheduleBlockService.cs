@@ -112,9 +112,9 @@ public class ScheduleBlockService
                 // 2. Update id to start next time from
                 _lastIdFromList = scheduleBlockData.Last().Id;
 
-                // 3. Prevent looping
+                // 3. Prevent looping (the single timestamp pass never repeats a page)
                 var currentIdString = _lastIdFromList.ToString();
-                if (_lastProcessedIdString == currentIdString)
+                if (timeStamp == null && _lastProcessedIdString == currentIdString)
                     break;
 
                 _lastProcessedIdString = currentIdString;

@@ -112,6 +112,24 @@ insert into admin.refacts (refid, refbytype, refactstype, refactdate, patid) val
         command.ExecuteNonQuery();
     }
 
+    /// <summary>
+    /// Puts a view in the table's place whose rows matching the condition fail with the given
+    /// database error, as a corrupt row does; disposing it puts the table back.
+    /// </summary>
+    public static IDisposable FailRows(string table, string condition, string error)
+    {
+        Sql($@"create or replace function admin.fail_if(hit boolean, error text) returns boolean language plpgsql as $$
+begin if hit then raise exception '%', error; end if; return true; end $$;
+alter table admin.{table} rename to {table}_rows;
+create view admin.{table} as select * from admin.{table}_rows where admin.fail_if({condition}, '{error}');");
+        return new Undo(() => Sql($"drop view admin.{table}; alter table admin.{table}_rows rename to {table};"));
+    }
+
+    private sealed class Undo(Action undo) : IDisposable
+    {
+        public void Dispose() => undo();
+    }
+
     public static List<Dictionary<string, object>> Query(string sql)
     {
         using var connection = new OdbcConnection(Odbc);

@@ -179,9 +179,17 @@ namespace ZenleRix
                         await writer.WriteLineAsync("exit").WaitAsync(TimeSpan.FromSeconds(5), ct);
                         Log.Information($"[{nameof(RunSessionAsync)}] Sent exit command to helper");
                         // The reply to exit is read only to wait for the helper to acknowledge;
-                        // its text is ignored.
-                        var response = await reader.ReadLineAsync(ct);
-                        await Task.Delay(1000, ct); // Give the helper time to exit
+                        // its text is ignored. A read still pending from a timed-out reply makes
+                        // this read throw; the helper is then killed below all the same.
+                        try
+                        {
+                            var response = await reader.ReadLineAsync(ct);
+                            await Task.Delay(1000, ct); // Give the helper time to exit
+                        }
+                        catch (InvalidOperationException ex)
+                        {
+                            Log.Warning(ex, $"[{nameof(RunSessionAsync)}] Could not read the helper's reply to exit");
+                        }
                     }
                     else
                     {
@@ -238,7 +246,7 @@ namespace ZenleRix
             var exePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, 
                     LocalHelperRelativePath);
             var needsCS = string.IsNullOrEmpty(Properties.Settings.Default.authToken) || string.IsNullOrEmpty(Properties.Settings.Default.connectionString);
-            Action startLocalExe = () => Process.Start(new ProcessStartInfo(exePath){UseShellExecute=false,CreateNoWindow=true});
+            Action startLocalExe = () => Process.Start(new ProcessStartInfo(exePath){UseShellExecute=false,CreateNoWindow=true})?.Dispose();
             Action runCsScheduler = () => TryRunTask(CsScheduler);
             Action runCredScheduler = () => TryRunTask(CredScheduler);
             var attempts = new List<(string name, Action start)>
@@ -323,7 +331,7 @@ namespace ZenleRix
             {
                 // /I runs the scheduled task immediately, whatever its triggers. The result is
                 // ignored; returning true only means schtasks itself launched.
-                Process.Start("schtasks", $"/Run /TN \"{name}\" /I");
+                Process.Start("schtasks", $"/Run /TN \"{name}\" /I")?.Dispose();
                 return true;
             }
             catch (Exception ex)

@@ -34,9 +34,9 @@ namespace SellaVo.Services
             // default outPath if caller didn't supply one
             if (string.IsNullOrWhiteSpace(outPath))
             {
-                // File names carry a one-second timestamp, so two calls within the same second
-                // write to the same file and the second overwrites the first.
-                outPath = Path.Combine(Path.GetTempPath(), $"Selnevik_EventLog_{DateTime.UtcNow:yyyyMMddHHmmss}.txt");
+                // File names carry a one-second timestamp and a unique suffix, so two calls within
+                // the same second write to different files.
+                outPath = Path.Combine(Path.GetTempPath(), $"Selnevik_EventLog_{DateTime.UtcNow:yyyyMMddHHmmss}_{Guid.NewGuid():N}.txt");
             }
 
             // XPath TimeCreated condition: timediff is in milliseconds
@@ -78,6 +78,9 @@ namespace SellaVo.Services
                 foreach (var logName in logs)
                 {
                     cancellationToken?.ThrowIfCancellationRequested();
+                    // The entry cap is shared across both logs; once it is reached, later logs
+                    // are not read.
+                    if (collected.Count >= maxEntriesToCollect) break;
 
                     outSb.AppendLine(new string('=', 80));
                     outSb.AppendLine($"Log: {logName}");
@@ -135,9 +138,9 @@ namespace SellaVo.Services
                             // Decide whether to include this event:
                             bool include = false;
 
-                            // 1) If it's an error or warning level — include
-                            if (string.Equals(level, "Error", StringComparison.OrdinalIgnoreCase) ||
-                                string.Equals(level, "Warning", StringComparison.OrdinalIgnoreCase))
+                            // 1) If it's a critical, error or warning level — include (by number,
+                            // since the display names are localized)
+                            if (rec.Level is 1 or 2 or 3)
                             {
                                 include = true;
                             }
@@ -164,9 +167,8 @@ namespace SellaVo.Services
                                 outSb.AppendLine(oneLine);
                                 outSb.AppendLine(new string('-', 40));
 
-                                // The entry cap is also shared across both logs. Reaching it
-                                // during Application still lets System be read, and each later
-                                // match there hits the cap again.
+                                // The entry cap is also shared across both logs, so reaching it
+                                // during Application ends the collection.
                                 if (collected.Count >= maxEntriesToCollect)
                                 {
                                     outSb.AppendLine($"Reached max entries cap ({maxEntriesToCollect}); truncating further matches.");
@@ -224,7 +226,7 @@ namespace SellaVo.Services
                 _log.Warning(ex, "Failed to gather filtered event logs");
                 try
                 {
-                    var tmp = Path.Combine(Path.GetTempPath(), $"eventlog_error_{DateTime.UtcNow:yyyyMMddHHmmss}.txt");
+                    var tmp = Path.Combine(Path.GetTempPath(), $"eventlog_error_{DateTime.UtcNow:yyyyMMddHHmmss}_{Guid.NewGuid():N}.txt");
                     File.WriteAllText(tmp, $"Failed to gather event logs: {ex}\n", Encoding.UTF8);
                     return (tmp, $"EventLogSummary: failed to collect logs: {ex.Message}");
                 }

@@ -83,6 +83,7 @@ namespace SellaVo.Utilities
                         }
                     }
                     catch (Exception ex) { _log.Warning(ex, "Error attempting to stop process {Pid}", p?.Id ?? -1); }
+                    finally { p.Dispose(); }
                 }
             }
             catch (Exception ex)

@@ -9,7 +9,8 @@ namespace SellaVo.Utilities
 {
     /// <summary>
     /// Server certificate validation callback that logs the details and decides whether to accept.
-    /// It accepts only a clean result or a chain built successfully through app-supplied CAs.
+    /// It accepts only a clean result, or a chain error alone whose chain builds successfully
+    /// through app-supplied CAs.
     /// </summary>
     internal static class TlsValidationLogger
     {
@@ -25,8 +26,9 @@ namespace SellaVo.Utilities
         private static readonly TimeSpan _suppressWindow = TimeSpan.FromMinutes(5);
 
         /// <summary>
-        /// Returns true only when there are no policy errors, or when the custom chain below builds
-        /// and includes one of extraCAs. Every other path returns false, including exceptions.
+        /// Returns true only when there are no policy errors, or when the only error is the chain
+        /// and the custom chain below builds and includes one of extraCAs. A host name mismatch is
+        /// never accepted. Every other path returns false, including exceptions.
         /// </summary>
         public static bool LogAndDecide(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors sslPolicyErrors, string clientName, X509Certificate2[] extraCAs)
         {
@@ -49,22 +51,15 @@ namespace SellaVo.Utilities
                 var now = DateTime.UtcNow;
                 // Each suppressed hit refreshes the timestamp, so a steady stream of the same
                 // error under five minutes apart stays suppressed indefinitely.
-                if (_recent.TryGetValue(key, out var last) && (now - last) < _suppressWindow)
+                var suppressed = _recent.TryGetValue(key, out var last) && (now - last) < _suppressWindow;
+                if (suppressed)
                 {
-                    // update timestamp and return early (suppressing detailed warnings)
-                    _recent[key] = now;
+                    // Only the detailed warnings are suppressed; the extra-CA check below still
+                    // decides, as it did for the first occurrence.
                     Log.Information("Suppressing repeated TLS validation error log for client={Client} host={Host} errors={Errors}", clientName, host, sslPolicyErrors);
-
-                    // This branch is reached only when errors exist, so the result here is always
-                    // false.
-                    if (sslPolicyErrors == SslPolicyErrors.None) return true;
-
-                    // A suppressed repeat returns false at once and skips the extra-CA check, even
-                    // if an earlier attempt accepted the same certificate that way.
-                    return false;
                 }
 
-                // Record this first occurrence
+                // Record this occurrence
                 _recent[key] = now;
 
                 // Detailed human-friendly log lines (keeps a single concise high-level line + details below)
@@ -74,7 +69,7 @@ namespace SellaVo.Utilities
                 var certNotAfter = (cert is X509Certificate2 c3) ? c3.NotAfter.ToString("o") : "n/a";
 
                 // concise warning (one short line) for the quick view
-                Log.Warning("TLS validation error: client={Client} host={Host} sslPolicyErrors={Errors}; leaf-subject=\"{Subject}\" issuer=\"{Issuer}\" thumb=\"{Thumb}\" valid={NotBefore}..{NotAfter}",
+                if (!suppressed) Log.Warning("TLS validation error: client={Client} host={Host} sslPolicyErrors={Errors}; leaf-subject=\"{Subject}\" issuer=\"{Issuer}\" thumb=\"{Thumb}\" valid={NotBefore}..{NotAfter}",
                     clientName,
                     host,
                     sslPolicyErrors,
@@ -85,7 +80,7 @@ namespace SellaVo.Utilities
                     certNotAfter);
 
                 // Log chain statuses (friendly)
-                if (chain != null)
+                if (chain != null && !suppressed)
                 {
                     foreach (var st in chain.ChainStatus ?? Array.Empty<X509ChainStatus>())
                     {
@@ -104,8 +99,9 @@ namespace SellaVo.Utilities
                     }
                 }
 
-                // Optional: test whether supplied extra CAs could produce an 'ok' custom chain
-                if (extraCAs != null && extraCAs.Length > 0)
+                // Optional: test whether supplied extra CAs could produce an 'ok' custom chain. Only
+                // a chain error can be cured that way; a name mismatch stays a rejection.
+                if (extraCAs != null && extraCAs.Length > 0 && sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors)
                 {
                     // Any exception while building the chain falls through to rejection.
                     try

@@ -107,8 +107,8 @@ namespace DentrixDesktop.Model
                     var idToCheck = lastIdFromList.ToString();
                     // If the same last id comes back twice in a row, no progress was made, for
                     // example when a page holds only its own starting row. The loop stops instead
-                    // of spinning.
-                    if (breakpointFetch == idToCheck)
+                    // of spinning. The single timestamp pass is never a repeat.
+                    if (timeStamp == null && breakpointFetch == idToCheck)
                     {
                         break;
                     }
@@ -132,19 +132,22 @@ namespace DentrixDesktop.Model
                     Utilities.LogDetailedException(ex);
 
                     // For these driver error texts, the start moves 2500 ids on and the loop
-                    // retries. An alert is raised for each skip.
+                    // retries. An alert is raised for each skip. The timestamp query is not
+                    // paged, so there the pass ends instead.
                     if (ex.Message.Contains("22828") || ex.Message.Contains("20229"))
                     {
                         lastIdFromList += 2500;
                         alert.post($"Error code at offset {currentIterationId}: {ex.Message}\n{ex.InnerException}\n\n{ex.StackTrace}", "Selnevik Adjustment Transactions Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
 
                     }
-                    // Here the position does not move, so the same page is retried again and again
-                    // and an alert is raised each time.
+                    // The same skip applies here, so the failing page is not retried forever.
                     if (ex.Message.Contains("Overflow/Underflow"))
                     {
+                        lastIdFromList += 2500;
                         alert.post($"Error code at offset {currentIterationId}: {ex.Message}\n{ex.InnerException}\n\n{ex.StackTrace}", "Selnevik Adjustment Transactions Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
                     

@@ -140,17 +140,20 @@ namespace DentrixDesktop.Model
                     Utilities.LogDetailedException(e);
 
                     // For these codes the read moves 2500 ids forward and alerts. The rows in that
-                    // gap are skipped.
+                    // gap are skipped. The time-stamp query ignores the id, so its pass ends.
                     if (e.Message.Contains("22828") || e.Message.Contains("20229"))
                     {
                         lastIdFromList += 2500;
 
                         alert.post("Error code at offset " + currentIterationId + ": " + e.Message + "\n" + e.InnerException + "\n\n" + e.StackTrace, "Selnevik Appointments Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
                     else if (e.Message.Contains("Overflow/Underflow"))
                     {
+                        lastIdFromList += 2500;
                         alert.post("Error code at offset " + currentIterationId + ": " + e.Message + "\n" + e.InnerException + "\n\n" + e.StackTrace, "Selnevik Appointments Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
                     else

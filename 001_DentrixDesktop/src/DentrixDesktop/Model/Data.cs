@@ -145,8 +145,8 @@ namespace DentrixDesktop.Model
             if (string.IsNullOrEmpty(Settings.Default.syncStartTime))
             {
                 // The format is 12-hour with AM/PM. maintainLogs parses it back with the invariant
-                // culture, so both sides must keep matching formats.
-                Settings.Default.syncStartTime = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss tt");
+                // culture, so it is written with the invariant culture too.
+                Settings.Default.syncStartTime = DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss tt", CultureInfo.InvariantCulture);
                 Settings.Default.Save();
 
                 Log.Information("TimeStamp {0} saved before starting data push", Settings.Default.syncStartTime);

@@ -44,7 +44,9 @@ namespace DentrixDesktop.Model
             var e = new Dictionary<string, object> { };
             var status = "success"; // set to error if any exception occurs while reading this request 
             // The outer try covers reader.Read() itself, so a row the driver cannot read is logged
-            // and the loop moves on instead of aborting the whole page.
+            // and the loop moves on instead of aborting the whole page. A second failed Read in a
+            // row means the reader cannot step past it, and that error is thrown.
+            var failedReads = 0;
             while (true)// this loop will run until all rows are read 
             {
                 try // try/catch to identify records that cannot be read because of some issues  
@@ -53,6 +55,7 @@ namespace DentrixDesktop.Model
                     {
                         break;
                     }
+                    failedReads = 0;
                     try // catching serialization exceptions to skip faulty rows 
                     {
                         var row = SerializeRow(colNames, reader);
@@ -83,6 +86,7 @@ namespace DentrixDesktop.Model
                 {
                     Log.Error("[Error] Failed to read row: " + ex.Message);
                     status = "error";
+                    if (++failedReads > 1) throw;
 
                     try
                     {

@@ -121,18 +121,22 @@ namespace DentrixDesktop.Model
                 {
                     Utilities.LogDetailedException(e);
                     // For these two codes the cursor jumps 2500 ids and the fetch retries. The
-                    // alert call blocks until it has been posted.
+                    // alert call blocks until it has been posted. The incremental query ignores
+                    // the cursor, so its single pass ends instead.
                     if (e.Message.Contains("22828") || e.Message.Contains("20229"))
                     {
                         lastIdFromList = lastIdFromList + 2500;
                         alert.post($"Error code at offset {currentIterationId}: {e.Message}\n{e.InnerException?.ToString()}\n\n{e.StackTrace}", "Selnevik Insurance Carriers Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
 
-                    // This retries with the cursor unchanged, so the same range is queried again.
+                    // The same jump applies here, so the failing range is not queried again.
                     if (e.Message.Contains("Overflow/Underflow"))
                     {
+                        lastIdFromList = lastIdFromList + 2500;
                         alert.post($"Error code at offset {currentIterationId}: {e.Message}\n{e.InnerException?.ToString()}\n\n{e.StackTrace}", "Selnevik Insurance Carriers Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
 

@@ -29,7 +29,7 @@ namespace DentrixDesktop.Model
 
         /// <summary>
         /// Paging cursor for the initial load. It holds the date_claim of the last row sent, and
-        /// the next query selects rows strictly after it.
+        /// the next query selects rows from that date on, so the rest of that date is not lost.
         /// </summary>
         private String lastDateFromList = "01/01/1990 12:00:00 AM";
 
@@ -42,7 +42,7 @@ namespace DentrixDesktop.Model
 
         public Dictionary<String, object> getInitialData(String date)
         {
-            String sql = "select top " + BATCH_SIZE.ToString() + " claim_guid, date_claim, claim_provider_pay, claim_estimate, total_received, ins_type, claim_type, status, insurance_carrier_id, date_received, date_sent from admin.v_claim_summary where claim_guid != '' and date_claim > ? order by date_claim";
+            String sql = "select top " + BATCH_SIZE.ToString() + " claim_guid, date_claim, claim_provider_pay, claim_estimate, total_received, ins_type, claim_type, status, insurance_carrier_id, date_received, date_sent from admin.v_claim_summary where claim_guid != '' and date_claim >= ? order by date_claim, claim_guid";
             return dbAdapter.executeSqlWithParams(sql, "insurance_claims", "@date_claim", date);
         }
 
@@ -120,16 +120,15 @@ namespace DentrixDesktop.Model
                     // becomes 03/06/2020. Rows on the skipped day are not sent.
                     if (insuranceClaimsList.Count == 0 && status == "error")
                     {
-                        lastDateFromList = Convert.ToDateTime(lastDateFromList, CultureInfo.InvariantCulture).AddDays(1).ToString();
+                        lastDateFromList = Convert.ToDateTime(lastDateFromList, CultureInfo.InvariantCulture).AddDays(1).ToString(CultureInfo.InvariantCulture);
                         Log.Information("Exceptions occured in DBAdapter, increasing ids by {0}", BATCH_SIZE);
                     }
                     else
                     {
                         lastIdFromList = insuranceClaimsList[insuranceClaimsList.Count - 1]["claim_guid"];
-                        // The query filters on date_claim > cursor. If a batch of 5000 ends
-                        // partway through a date, the remaining rows with that same date_claim
-                        // fall outside the next query.
-                        lastDateFromList = insuranceClaimsList[insuranceClaimsList.Count - 1]["date_claim"].ToString();
+                        // The query filters on date_claim >= cursor. If a batch of 5000 ends
+                        // partway through a date, the next query starts again at that date.
+                        lastDateFromList = Convert.ToString(insuranceClaimsList[insuranceClaimsList.Count - 1]["date_claim"], CultureInfo.InvariantCulture);
                     }
 
 
@@ -167,17 +166,21 @@ namespace DentrixDesktop.Model
 
 
 
-                    // For these error texts the alert is posted and the same cursor is tried
-                    // again. The cursor is not advanced here, so a failure that keeps happening
-                    // repeats without end.
+                    // For these error texts the alert is posted and the cursor moves one day past
+                    // the failing date, as an empty error page does. The incremental query has no
+                    // cursor, so there the pass ends.
                     if (ex.Message.Contains("22828") || ex.Message.Contains("20229"))
                     {
+                        lastDateFromList = Convert.ToDateTime(currentIterationDate, CultureInfo.InvariantCulture).AddDays(1).ToString(CultureInfo.InvariantCulture);
                         alert.post($"Error code at offset {currentIterationDate}: {ex.Message}\n{ex.InnerException}\n\n{ex.StackTrace}", "Selnevik Insurance Claim Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
                     else if (ex.Message.Contains("Overflow/Underflow"))
                     {
+                        lastDateFromList = Convert.ToDateTime(currentIterationDate, CultureInfo.InvariantCulture).AddDays(1).ToString(CultureInfo.InvariantCulture);
                         alert.post($"Error code at offset {currentIterationDate}: {ex.Message}\n{ex.InnerException}\n\n{ex.StackTrace}", "Selnevik Insurance Claim Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
                     else

@@ -134,16 +134,19 @@ namespace DentrixDesktop.Model
 
                     if (ex.Message.Contains("22828") || ex.Message.Contains("20229"))
                     {
-                        // These errors skip 2500 ids from the cursor and retry. The
-                        // Overflow/Underflow branch retries at the same offset without moving the
-                        // cursor.
+                        // These errors skip 2500 ids from the cursor and retry, and so does the
+                        // Overflow/Underflow branch. The timestamp query ignores the cursor, so
+                        // there the pass ends.
                         lastIdFromList += 2500;
                         alert.post($"Error code at offset {currentIterationId.ToString()}: {ex.Message}\n{ex.InnerException}\n\n{ex.StackTrace}", "Selnevik Ledger Transactions Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
                     else if (ex.Message.Contains("Overflow/Underflow"))
                     {
+                        lastIdFromList += 2500;
                         alert.post($"Error code at offset {currentIterationId.ToString()}: {ex.Message}\n{ex.InnerException}\n\n{ex.StackTrace}", "Selnevik Ledger Transactions Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
                     else

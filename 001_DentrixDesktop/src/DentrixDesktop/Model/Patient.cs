@@ -148,20 +148,23 @@ namespace DentrixDesktop.Model
 
                      ZenleRix.Model.Utilities.Utilities.LogDetailedException(ee);
                     // For these database error codes the loop skips 2500 ids from the current
-                    // position and continues after an alert.
+                    // position and continues after an alert. The incremental query ignores the
+                    // id, so its single pass ends instead.
                     if (ee.Message.Contains("22828") || ee.Message.Contains("20229"))
                     {
                         lastIdFromList += 2500;
 
                         alert.post($"Error code at offset {currentIterationId}: {ee.Message}\n{ee.InnerException}\n\n{ee.StackTrace}", "Selnevik Patients Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
 
-                    // Overflow errors are alerted and the loop continues without moving
-                    // lastIdFromList.
+                    // Overflow errors are alerted and skip the same way.
                     if (ee.Message.Contains("Overflow/Underflow"))
                     {
+                        lastIdFromList += 2500;
                         alert.post($"Error code at offset {currentIterationId}: {ee.Message}\n{ee.InnerException}\n\n{ee.StackTrace}", "Selnevik Patients Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
                     // Any other error ends the sync.

@@ -123,7 +123,7 @@ namespace DentrixDesktop.Model
 
                     // Starts 4 minutes earlier to overlap the previous run. For example, 10:00:00
                     // becomes 09:56:00 AM, formatted in en-US order.
-                    this.timeStamp = Convert.ToDateTime(last_sync, new System.Globalization.CultureInfo("en-US")).AddMinutes(-4).ToString("MM/dd/yyyy hh:mm:ss tt");
+                    this.timeStamp = Convert.ToDateTime(last_sync, new System.Globalization.CultureInfo("en-US")).AddMinutes(-4).ToString("MM/dd/yyyy hh:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture);
                 }
                 else
                 {

@@ -11,8 +11,10 @@ namespace DentrixDesktop.Model
         /// </summary>
         public static bool savedCredentails()
         {
-            Log.Information("Saved authToken is: {0}", ZenleRix.Properties.Settings.Default["authToken"].ToString());
-            Log.Information("Saved connectionString is: {0}", ZenleRix.Properties.Settings.Default["connectionString"].ToString());
+            // Only whether each value is saved is logged; the token and the connection string,
+            // which may hold a password, stay out of the log.
+            Log.Information("Saved authToken is set: {0}", ZenleRix.Properties.Settings.Default["authToken"].ToString() != "");
+            Log.Information("Saved connectionString is set: {0}", ZenleRix.Properties.Settings.Default["connectionString"].ToString() != "");
             return (!(ZenleRix.Properties.Settings.Default["authToken"].ToString() == "") && !(ZenleRix.Properties.Settings.Default["connectionString"].ToString() == ""));
         }
 

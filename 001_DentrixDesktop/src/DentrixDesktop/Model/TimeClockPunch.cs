@@ -114,13 +114,14 @@ namespace DentrixDesktop.Model
                     // e.g. 03/15/2020 becomes 03/16/2020.
                     if (timeClockPunchrecords.Count == 0 && status == "error")
                     {
-                        this.lastDateFromList = Convert.ToDateTime(lastDateFromList, CultureInfo.InvariantCulture).AddDays(1).ToString();
+                        this.lastDateFromList = Convert.ToDateTime(lastDateFromList, CultureInfo.InvariantCulture).AddDays(1).ToString(CultureInfo.InvariantCulture);
+                        lastPunchDate = lastDateFromList;
                         Log.Information("Exceptions occured in DBAdapter, increasing ids by {0}", 5000);
                     }
                     else
                     {
                         lastAttach2Id = timeClockPunchrecords[timeClockPunchrecords.Count - 1]["attach2id"].ToString();
-                        lastPunchDate = timeClockPunchrecords[timeClockPunchrecords.Count - 1]["punchdate"].ToString();
+                        lastPunchDate = Convert.ToString(timeClockPunchrecords[timeClockPunchrecords.Count - 1]["punchdate"], CultureInfo.InvariantCulture);
 
                         lastTimeOneIn = timeClockPunchrecords[timeClockPunchrecords.Count - 1]["time_one_in"].ToString();
 
@@ -130,7 +131,8 @@ namespace DentrixDesktop.Model
 
                     // The tracker combines provider, punch date and first time-in of the last row.
                     // Because the next page starts at that same date, a page that ends on the same
-                    // row means nothing new was fetched, and the loop stops.
+                    // row means nothing new was fetched, and the loop stops. An empty error page
+                    // carries its skipped-to date, so the next day is still read.
                     string fetchTrackerCurrent = $"{lastAttach2Id}_{lastPunchDate}_{lastTimeOneIn}";
 
                     if (breakpointFetch == fetchTrackerCurrent)
@@ -165,21 +167,26 @@ namespace DentrixDesktop.Model
                 {
                     Utilities.LogDetailedException(ex);
 
-                    // For these database error texts the pass is retried after an alert, without
-                    // moving the date. A persistent error of this kind keeps the loop running.
+                    // For these database error texts the pass is retried after an alert, one day
+                    // past the failing date, as an empty error page does. The timestamp query has
+                    // no date to move, so there the pass ends.
                     if (ex.Message.Contains("22828") || ex.Message.Contains("20229"))
                     {
+                        lastDateFromList = Convert.ToDateTime(currentIterationDate, CultureInfo.InvariantCulture).AddDays(1).ToString(CultureInfo.InvariantCulture);
 
                         alert.post("Error code at offset " + currentIterationDate + ": " + ex.Message
                             + "\n" + ex.InnerException
                             + "\n\n" + ex.StackTrace, "Selnevik Time Clock Punhes Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
                     else if (ex.Message.Contains("Overflow/Underflow"))
                     {
+                        lastDateFromList = Convert.ToDateTime(currentIterationDate, CultureInfo.InvariantCulture).AddDays(1).ToString(CultureInfo.InvariantCulture);
                         alert.post("Error code at offset " + currentIterationDate + ": " + ex.Message
                              + "\n" + ex.InnerException
                              + "\n\n" + ex.StackTrace, "Selnevik Time Clock Punches Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
 

@@ -190,9 +190,9 @@ namespace DentrixDesktop.Model
 
                     Utilities.LogDetailedException(ex);
 
-                    // For these error texts, 2500 ids are skipped and the pass is retried. The
-                    // Overflow/Underflow branch below retries without moving, so that error can
-                    // repeat without limit.
+                    // For these error texts, 2500 ids are skipped and the pass is retried, and
+                    // the Overflow/Underflow branch below skips the same way. The timestamp query
+                    // ignores the id, so there the pass ends.
                     if (ex.Message.Contains("22828") || ex.Message.Contains("20229"))
                     {
                         this.lastIdFromList += 2500;
@@ -200,13 +200,16 @@ namespace DentrixDesktop.Model
                         alert.post("Error code at offset " + currentIterationId + ": " + ex.Message
                             + "\n" + ex.InnerException
                             + "\n\n" + ex.StackTrace, "Selnevik Treatments Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
                     else if (ex.Message.Contains("Overflow/Underflow"))
                     {
+                        this.lastIdFromList += 2500;
                         alert.post("Error code at offset " + currentIterationId + ": " + ex.Message
                              + "\n" + ex.InnerException
                              + "\n\n" + ex.StackTrace, "Selnevik Treatments Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
 

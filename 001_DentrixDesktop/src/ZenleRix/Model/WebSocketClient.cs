@@ -26,6 +26,8 @@ namespace ZenleRix.Model
         private ClientWebSocket _client;
         private readonly string _uri;
         private CancellationTokenSource _cancellationTokenSource;
+        // Replies from handlers that run at the same time are sent one at a time.
+        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
 
         public WebSocketClient(string uri)
         {
@@ -89,8 +91,9 @@ namespace ZenleRix.Model
             {
                 // A reconnect is attempted 5 seconds later whenever the socket is not Open as this
                 // method exits, whatever the reason: a timeout, an error, or the end of the
-                // receive loop. Each attempt creates a new ClientWebSocket.
-                if (_client != null && _client.State != WebSocketState.Open)
+                // receive loop, unless Disconnect cancelled the client. Each attempt creates a new
+                // ClientWebSocket.
+                if (_client != null && _client.State != WebSocketState.Open && !_cancellationTokenSource.IsCancellationRequested)
                 {
                     _client.Dispose();
                     Log.Warning("(wss) Connection failed. Retrying in 5 seconds...");
@@ -560,7 +563,15 @@ namespace ZenleRix.Model
                 var refreshMessageOutPut = JsonConvert.SerializeObject(refreshMessage, Formatting.Indented);
                 var buffer = Encoding.UTF8.GetBytes(refreshMessageOutPut.ToString());
 
-                await _client.SendAsync(new ArraySegment<byte>(buffer), WebSocketMessageType.Text, true, _cancellationTokenSource.Token);
+                await _sendLock.WaitAsync(_cancellationTokenSource.Token);
+                try
+                {
+                    await _client.SendAsync(new ArraySegment<byte>(buffer), WebSocketMessageType.Text, true, _cancellationTokenSource.Token);
+                }
+                finally
+                {
+                    _sendLock.Release();
+                }
                 Log.Information("(wss) Sent response: {0}", refreshMessageOutPut);
                 Console.WriteLine("Sent response: {0}", refreshMessageOutPut);
             }
@@ -680,8 +691,9 @@ namespace ZenleRix.Model
             }
             catch (Exception ex)
             {
-                // On an exception this handler only logs; no reply is sent for the request.
+                // On an exception the requester gets a failure reply, as from the other handlers.
                 Log.Error(ex, "(wss) ImportPatientAsync failed");
+                await SendGenericErrorResponse(ex, messageContent);
             }
         }
 

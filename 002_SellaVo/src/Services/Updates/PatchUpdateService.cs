@@ -181,6 +181,9 @@ public sealed class PatchUpdateService
             if (!stopped)
             {
                 _logger.Error("Failed to stop service");
+                // Nothing was changed yet; the service must not be left stopped.
+                await StartServiceAsync(
+                    _options.MonitoredServices?[0] ?? "TeamCareService", ct);
                 return false;
             }
 
@@ -211,6 +214,9 @@ public sealed class PatchUpdateService
             if (!started)
             {
                 _logger.Error("Failed to start service after patch - ROLLING BACK");
+                // The service may still be starting or running; stop it so its files are free.
+                await StopServiceAsync(
+                    _options.MonitoredServices?[0] ?? "TeamCareService", ct);
                 RollbackPatchRecursive(backupDir, serviceInstallPath, originalVersion);
                 await StartServiceAsync(
                     _options.MonitoredServices?[0] ?? "TeamCareService", ct);

@@ -102,9 +102,9 @@ namespace ZenleRix.Model.Resources
                     monthStart = nextMonth;
                 }
 
-                // The result is discarded here, so a suspend seen in future months still ends with
-                // "1".
-                await FutureDeletionsAsync();
+                // A suspend seen in future months ends the task as "suspend" too.
+                if (await FutureDeletionsAsync() == "suspend")
+                    return "suspend";
             }
             else
             {
@@ -113,7 +113,8 @@ namespace ZenleRix.Model.Resources
                 var status = await pushData(startDate, endDate);
                 if (status == "suspend")
                     return "suspend";
-                await FutureDeletionsAsync();
+                if (await FutureDeletionsAsync() == "suspend")
+                    return "suspend";
             }
 
             return "1";

@@ -142,18 +142,22 @@ namespace ZenleRix.Model.Resources
                 catch (Exception ex)
                 {
                     Utilities.Utilities.LogDetailedException(ex);
-                    // For errors whose message contains these codes, the cursor skips 2500 ids and
-                    // the loop retries after an alert is sent.
+                    // For errors whose message contains these codes, or an overflow, the cursor
+                    // skips 2500 ids and the loop retries after an alert is sent. The timestamp
+                    // query ignores the cursor, so there the pass ends.
                     if (ex.Message.Contains("22828") || ex.Message.Contains("20229"))
                     {
                         lastIdFromList = lastIdFromList + 2500;
                         alert.post("Error code at offset " + currentIterationId.ToString() + ": " + ex.Message + "\n" + ex.InnerException?.ToString() + "\n\n" + ex.StackTrace, "Selnevik Referral Sources Warning").Wait();
+                        if (timeStamp != null) break;
 
                         continue;
                     }
                     else if (ex.Message.Contains("Overflow/Underflow"))
                     {
+                        lastIdFromList = lastIdFromList + 2500;
                         alert.post("Error code at offset " + currentIterationId.ToString() + ": " + ex.Message + "\n" + ex.InnerException?.ToString() + "\n\n" + ex.StackTrace, "Selnevik Referral Sources Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
                     // Any other exception ends the sync and reaches the caller.

@@ -119,20 +119,24 @@ namespace ZenleRix.Model.Resources
                 {
                     Utilities.Utilities.LogDetailedException(e);
 
-                    // For these error codes the next 2,500 ids are skipped and staff are alerted,
-                    // so those rows may not be sent.
+                    // For these error codes, or an overflow, the next 2,500 ids are skipped and
+                    // staff are alerted, so those rows may not be sent. The timestamp query has no
+                    // ids to skip, so there the pass ends.
                     if (e.Message.Contains("22828") || e.Message.Contains("20229"))
                     {
                         lastIdFromList = lastIdFromList + 2500;
 
                         alert.post($"Error code at offset {currentIterationId}: {e.Message}\n{e.InnerException?.ToString()}\n\n{e.StackTrace}",
                             "Selnevik Referrals Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
                     else if (e.Message.Contains("Overflow/Underflow"))
                     {
+                        lastIdFromList = lastIdFromList + 2500;
                         alert.post($"Error code at offset {currentIterationId}: {e.Message}\n{e.InnerException?.ToString()}\n\n{e.StackTrace}",
                             "Selnevik Referrals Warning").Wait();
+                        if (timeStamp != null) break;
                         continue;
                     }
                     else

@@ -239,9 +239,8 @@ namespace ZenleRix.Model.Resources
                     try
                     {
                         var response = await rClient.makeRequest(data, "Procedure Codes ");
-                        // The reply is used unchanged, so whitespace around a number makes
-                        // int.TryParse fail.
-                        var trimmedResponse = response;
+                        // Trimmed, so a code with whitespace around it still matches "4" or "5".
+                        var trimmedResponse = response?.Trim();
 
                         if (!int.TryParse(trimmedResponse, out _))
                         {

@@ -37,8 +37,10 @@ public static class HttpClientFactory
                 // or disposed client.
                 if (_httpClient == null || DateTime.UtcNow - _lastRefresh > RefreshInterval)
                 {
-                    // Dispose old client if exists
-                    _httpClient?.Dispose();
+                    // Dispose old client if exists, once any request still using it has had its
+                    // full timeout to finish
+                    var oldClient = _httpClient;
+                    if (oldClient != null) _ = Task.Delay(RequestTimeout).ContinueWith(_ => oldClient.Dispose());
 
                     var handler = new SocketsHttpHandler
                     {

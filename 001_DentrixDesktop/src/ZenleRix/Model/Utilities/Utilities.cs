@@ -124,7 +124,8 @@ public static class Utilities
                 var result = await client.GetStringAsync(url);
                 return result;
             }
-            catch (AuthenticationException ex) when (i < maxRetries - 1)
+            // HttpClient wraps a failed TLS handshake in an HttpRequestException.
+            catch (Exception ex) when ((ex is AuthenticationException || ex.InnerException is AuthenticationException) && i < maxRetries - 1)
             {
                 Log.Error("Exception Message: {0} \nInner Exception Message: {1}",
                     ex.Message, ex.InnerException);

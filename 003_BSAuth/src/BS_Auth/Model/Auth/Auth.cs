@@ -106,7 +106,7 @@ namespace BS_Auth.Model.Auth
             int nRtn = FAIL;
             try
             {
-                Microsoft.Win32.RegistryKey dtxRegKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Dentrix Dental Systems, Inc.\Dentrix\General");
+                using Microsoft.Win32.RegistryKey dtxRegKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Dentrix Dental Systems, Inc.\Dentrix\General");
                 if (dtxRegKey != null)
                 {
                     object oValue = dtxRegKey.GetValue("ExePath");
