@@ -43,7 +43,7 @@ if ! pgrep -x Xvfb >/dev/null; then
   setsid nohup Xvfb :99 -screen 0 1280x800x24 >"$run/xvfb.log" 2>&1 &
 fi
 
-bs_auth=$top/003_BSAuth/bin/Debug/net48
+bs_auth=$top/BS_Auth/bin/Debug/net48
 if [ -d "$bs_auth" ]; then
   gcc -shared -fPIC -O2 -o "$bs_auth/Dentrix.API.dll" "$here/dentrix-api/dentrix_api.c"
   sed -i "s|key=\"ApiBaseUrl\" value=\"[^\"]*\"|key=\"ApiBaseUrl\" value=\"$api/api/v1/selnevik/\"|; s|key=\"KeyFilePath\" value=\"[^\"]*\"|key=\"KeyFilePath\" value=\"$run/dentrix.key\"|" "$bs_auth/BS_Auth.exe.config"
