@@ -38,8 +38,7 @@ public static class RegistryHelper
                 {
                     // A missing value yields an empty string; a value stored as a non-string type
                     // throws and lands in the catch.
-                    string name = (string)key.GetValue("PracticeName", "");
-                    return name;
+                    return (string)key.GetValue("PracticeName", "");
                 }
                 else
                 {
