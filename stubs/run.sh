@@ -4,7 +4,7 @@
 #            stand-in; it gets its credentials from BS_Auth, whose link dialog shows on Xvfb :99
 #            (approve it with: DISPLAY=:99 xdotool search --name "Confirm Server Link"
 #            windowfocus --sync key Return).
-#   updater  the updater (002), its AppOptions pointed at the update server stand-in.
+#   updater  the updater (SellaVo), its AppOptions pointed at the update server stand-in.
 #   bs_auth  BS_Auth under Mono on Xvfb :99, waiting on its pipe.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -41,7 +41,7 @@ CONFIG
     cd "$out" && exec dotnet DentrixDesktop.dll ;;
   updater)
     export SellaVo__AwsS3BaseUrl=$DENTRIX_API_URL/files/ SellaVo__TeamCareApiBaseUrl=$DENTRIX_API_URL/api/v1/teamcare/
-    cd "$top/002_SellaVo/bin/Debug/net10.0" && exec dotnet SellaVo.dll ;;
+    cd "$top/SellaVo/bin/Debug/net10.0" && exec dotnet SellaVo.dll ;;
   bs_auth)
     exec BS_Auth ;;
   *)
