@@ -23,7 +23,7 @@ namespace SellaVo
 {
     public class Program
     {
-        // Fix #5: Cache parsed certs to avoid repeated Base64+PEM parsing per request
+        // Cache parsed certs to avoid repeated Base64+PEM parsing per request
         private static readonly ConcurrentDictionary<string, X509Certificate2[]> _pemCache = new();
 
         public static void Main(string[] args)
@@ -134,9 +134,7 @@ namespace SellaVo
                         {
                             // Compression is explicitly off for the API client; the other clients
                             // take the same default.
-                            var handler =
-                                CreateSecureHttpHandler("TeamCareApi", extraCAs, tlsProtocols, appOptions, false);
-                            return handler;
+                            return CreateSecureHttpHandler("TeamCareApi", extraCAs, tlsProtocols, appOptions, false);
                         })
                         .AddPolicyHandler(GetRetryPolicy(appOptions.ApiRetryCount));
 
@@ -226,19 +224,19 @@ namespace SellaVo
         }
 
         /// <summary>
-        /// ✅ Fixed certificate loading: supports multiple certs & full PEM format
+        /// Certificate loading: supports multiple certs & full PEM format
         /// </summary>
         private static X509Certificate2[] LoadCertificatesFromPemFile(string path)
         {
             try
             {
-                // Fix #4: Check file existence before cache so path-change is handled correctly
+                // Check file existence before cache so path-change is handled correctly
                 if (string.IsNullOrWhiteSpace(path) || !System.IO.File.Exists(path))
                     return Array.Empty<X509Certificate2>();
 
                 var absolutePath = Path.GetFullPath(path);
 
-                // Fix #5: Return cached result and avoid recomputing for every request
+                // Return cached result and avoid recomputing for every request
                 if (_pemCache.TryGetValue(absolutePath, out var cached))
                 {
                     Log.Debug("Using cached certificates from {Path}", path);
@@ -264,7 +262,7 @@ namespace SellaVo
                 }
 
                 var result = certs.ToArray();
-                // Fix #4: Store under normalized key so changes to path produce new entries
+                // Store under normalized key so changes to path produce new entries
                 _pemCache[absolutePath] = result;
                 return result;
             }
