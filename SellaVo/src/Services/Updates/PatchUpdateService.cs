@@ -724,8 +724,8 @@ public sealed class PatchUpdateService
 
         try
         {
-            var handler = _httpFactory.CreateClient("VersionClient");
-            var versionText = (await handler.GetStringAsync(patchVersionEndpoint, ct)).Trim();
+            var client = _httpFactory.CreateClient("VersionClient");
+            var versionText = (await client.GetStringAsync(patchVersionEndpoint, ct)).Trim();
             if (Version.TryParse(versionText, out var version))
             {
                 return version;
