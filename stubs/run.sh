@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts one program with the stand-ins it needs: service | updater | bs_auth.
-#   service  the sync service (001), its settings (DentrixDesktop.dll.config) pointed at the API
+#   service  the sync service (DentrixDesktop), its settings (DentrixDesktop.dll.config) pointed at the API
 #            stand-in; it gets its credentials from BS_Auth, whose link dialog shows on Xvfb :99
 #            (approve it with: DISPLAY=:99 xdotool search --name "Confirm Server Link"
 #            windowfocus --sync key Return).
@@ -14,7 +14,7 @@ bash "$here/start-stubs.sh"
 source "${DENTRIX_STUB_RUN:-/tmp/dentrix-stub}/env"
 case "${1:-}" in
   service)
-    out=$top/001_DentrixDesktop/bin/Debug/net10.0
+    out=$top/DentrixDesktop/bin/Debug/net10.0
     cat >"$out/DentrixDesktop.dll.config" <<CONFIG
 <?xml version="1.0" encoding="utf-8"?>
 <configuration>
