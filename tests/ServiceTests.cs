@@ -40,7 +40,7 @@ public class ServiceTests
         using var log = new FileStream(Path.Combine(Environment.GetEnvironmentVariable("DENTRIX_STUB_RUN")!, "tests.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         log.Seek(0, SeekOrigin.End);
 
-        Assert.True(RememberMe.savedCredentails());
+        Assert.True(RememberMe.savedCredentials());
 
         var text = new StreamReader(log).ReadToEnd();
         Assert.DoesNotContain(Settings.Default.authToken, text);

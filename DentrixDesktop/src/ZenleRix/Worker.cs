@@ -75,7 +75,7 @@ namespace ZenleRix
 
         private static async Task EnsureCredentialsAsync(CancellationToken stoppingToken)
         {
-            if (!RememberMe.savedCredentails())
+            if (!RememberMe.savedCredentials())
             {
                 Log.Information("No saved credentials; requesting them from BS_Auth.");
                 try

@@ -184,7 +184,7 @@ namespace DentrixDesktop.Model
         /// numeric reply throws. A non-numeric reply either asks for a suspend or counts as
         /// success.
         /// </summary>
-        public async Task<string> startPusingData(List<Dictionary<string, object>> transactionBatches)
+        public async Task<string> startPushingData(List<Dictionary<string, object>> transactionBatches)
         {
             // An empty batch sends nothing and reports success.
             if (transactionBatches.Count > 0)
@@ -261,12 +261,12 @@ namespace DentrixDesktop.Model
                     {
                         // The final batch's reply is passed straight back, so a "suspend" answer
                         // there still reaches the caller.
-                        var response = await startPusingData(transactionBatches);
+                        var response = await startPushingData(transactionBatches);
                         return response;
                     }
                     transactionBatches.Add(adjustmentTransactions[index++]);
                 }
-                string response2 = await startPusingData(transactionBatches);
+                string response2 = await startPushingData(transactionBatches);
                 if (response2 == "suspend")
                 {
                     return "suspend";

@@ -215,7 +215,7 @@ namespace DentrixDesktop.Model
         /// <summary>
         /// Posts one batch of 500 rows or fewer. An empty batch sends nothing and returns "1".
         /// </summary>
-        public async Task<string> startPusingData(List<Dictionary<string, object>> appointmentBatches)
+        public async Task<string> startPushingData(List<Dictionary<string, object>> appointmentBatches)
         {
             if (appointmentBatches.Count > 0)
             {
@@ -311,7 +311,7 @@ namespace DentrixDesktop.Model
                     // batch and returns "1" without posting.
                     if (index == appointments.Count)
                     {
-                        var pushStatus = await startPusingData(batches);
+                        var pushStatus = await startPushingData(batches);
                         return pushStatus;
                     }
                     else
@@ -320,7 +320,7 @@ namespace DentrixDesktop.Model
                     }
                 }
 
-                var response = await startPusingData(batches);
+                var response = await startPushingData(batches);
 
                 if (response == "suspend")
                 {

@@ -153,7 +153,7 @@ ORDER BY
         /// a non-numeric reply is success or suspend, 4 or 5 is retried every 4 minutes with no
         /// limit, and anything else throws.
         /// </summary>
-        public async Task<string> startPusingData(List<Dictionary<string, object>> coverageBatches)
+        public async Task<string> startPushingData(List<Dictionary<string, object>> coverageBatches)
         {
             if (coverageBatches.Count > 0)
             {
@@ -241,7 +241,7 @@ ORDER BY
                 {
                     if (index == coverages.Count)
                     {
-                        var pushStatus = await startPusingData(batches);
+                        var pushStatus = await startPushingData(batches);
                         return pushStatus;
                     }
                     else
@@ -250,7 +250,7 @@ ORDER BY
                     }
                 }
 
-                var response = await startPusingData(batches);
+                var response = await startPushingData(batches);
 
                 if (response == "suspend")
                 {

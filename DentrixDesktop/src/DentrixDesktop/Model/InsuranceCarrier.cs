@@ -174,7 +174,7 @@ namespace DentrixDesktop.Model
         /// <summary>
         /// Posts one batch. An empty list sends nothing and returns "1".
         /// </summary>
-        public async Task<string> startPusingData(List<Dictionary<string, object>> transactionBatches)
+        public async Task<string> startPushingData(List<Dictionary<string, object>> transactionBatches)
         {
             if (transactionBatches.Count > 0)
             {
@@ -263,14 +263,14 @@ namespace DentrixDesktop.Model
                     {
                         // This is the only exit besides suspend. When the count is an exact
                         // multiple of 500, the last call gets an empty batch, which
-                        // startPusingData ignores.
-                        return await startPusingData(batch);
+                        // startPushingData ignores.
+                        return await startPushingData(batch);
                     }
 
                     batch.Add(insuranceCarriers[index++]);
                 }
 
-                var result = await startPusingData(batch);
+                var result = await startPushingData(batch);
 
                 if (result == "suspend")
                     return "suspend";

@@ -232,7 +232,7 @@ namespace DentrixDesktop.Model
         /// every 4 minutes with no limit. Any non-numeric reply counts as success unless it asks
         /// for a suspend. Any other numeric reply is thrown.
         /// </summary>
-        public async Task<String> startPusingData(List<Dictionary<String, object>> transactionBatches)
+        public async Task<String> startPushingData(List<Dictionary<String, object>> transactionBatches)
         {
             if (transactionBatches.Count > 0)
             {
@@ -311,7 +311,7 @@ namespace DentrixDesktop.Model
                 {
                     if (index == insuranceClaims.Count)
                     {
-                        String status = await startPusingData(dataBundle);
+                        String status = await startPushingData(dataBundle);
                         return status;
                     }
 
@@ -319,7 +319,7 @@ namespace DentrixDesktop.Model
 
                 }
 
-                String results = await startPusingData(dataBundle);
+                String results = await startPushingData(dataBundle);
 
                 if (results == "suspend")
                     return "suspend";

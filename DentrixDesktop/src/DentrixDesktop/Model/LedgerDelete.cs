@@ -196,7 +196,7 @@ namespace DentrixDesktop.Model
             }
 
 
-            String status = await startPusingData(deleteLedgers);
+            String status = await startPushingData(deleteLedgers);
 
             return status;
         }
@@ -206,7 +206,7 @@ namespace DentrixDesktop.Model
         /// Uses the same retry rules as the other pushers. "4" and "5" retry every 4 minutes, a
         /// suspend reply returns "suspend", and other numbers throw.
         /// </summary>
-        private async Task<String> startPusingData(List<Dictionary<String, string>> transactionBatches)
+        private async Task<String> startPushingData(List<Dictionary<String, string>> transactionBatches)
         {
 
             Log.Information("Ledger Delete... ");

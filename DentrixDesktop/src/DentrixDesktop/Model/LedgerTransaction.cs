@@ -182,7 +182,7 @@ namespace DentrixDesktop.Model
             return bundles;
         }   
 
-        public async Task<String> startPusingData(List<Dictionary<String, object>> transactionBatches)
+        public async Task<String> startPushingData(List<Dictionary<String, object>> transactionBatches)
         {
             if (transactionBatches.Count > 0)
             {
@@ -260,7 +260,7 @@ namespace DentrixDesktop.Model
                 {
                     if (index == ledgerTransactions.Count)
                     {
-                        String status = await startPusingData(dataBundle);
+                        String status = await startPushingData(dataBundle);
                         return status;
                     }
 
@@ -268,7 +268,7 @@ namespace DentrixDesktop.Model
                     
                 }
 
-                String results = await startPusingData(dataBundle);
+                String results = await startPushingData(dataBundle);
 
                 if (results == "suspend")
                     return "suspend";

@@ -82,7 +82,7 @@ namespace DentrixDesktop.Model
         /// "suspend" when the server asks to pause. A non-numeric response counts as accepted
         /// unless it carries a suspend request.
         /// </summary>
-        public async Task<string> startPusingData(List<Dictionary<string, object>> operatoryBatches)
+        public async Task<string> startPushingData(List<Dictionary<string, object>> operatoryBatches)
         {
             Serilog.Log.Information("Operatories...");
             if (operatoryBatches.Count > 0)
@@ -163,17 +163,17 @@ namespace DentrixDesktop.Model
                 {
 
                     // The end check runs before Add, so the last chunk always goes through
-                    // startPusingData, even when it is empty. Its result becomes the method's
+                    // startPushingData, even when it is empty. Its result becomes the method's
                     // result.
                     if (index == operatories.Count)
                     {
-                        var syn_response = await this.startPusingData(batches);
+                        var syn_response = await this.startPushingData(batches);
                         return syn_response;
                     }
 
                     batches.Add(operatories[index++]);
                 }
-                var sync = await this.startPusingData(batches);
+                var sync = await this.startPushingData(batches);
                 if (sync == "suspend")
                 {
                     return sync;

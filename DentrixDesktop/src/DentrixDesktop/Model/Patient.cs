@@ -232,7 +232,7 @@ namespace DentrixDesktop.Model
         /// Same retry and suspend rules as the other uploads. It also logs the id range of the
         /// batch.
         /// </summary>
-        public async Task<string> startPusingData(List<Dictionary<string, object>> patientBatches)
+        public async Task<string> startPushingData(List<Dictionary<string, object>> patientBatches)
         {
             if (patientBatches.Count > 0)
             {
@@ -324,13 +324,13 @@ namespace DentrixDesktop.Model
 
                     if (index == patients.Count)
                     {
-                        var syn_response = await this.startPusingData(batches);
+                        var syn_response = await this.startPushingData(batches);
                         return syn_response;
                     }
 
                     batches.Add(patients[index++]);
                 }
-                var sync = await this.startPusingData(batches);
+                var sync = await this.startPushingData(batches);
                 if (sync == "suspend")
                 {
                     return sync;

@@ -73,7 +73,7 @@ namespace DentrixDesktop.Model
         /// Returns "1" when done or when the batch is empty, and "suspend" on a pause request. A
         /// non-numeric response is treated as accepted unless it asks to suspend.
         /// </summary>
-        public async Task<string> startPusingData(List<Dictionary<string, object>> providerBatches)
+        public async Task<string> startPushingData(List<Dictionary<string, object>> providerBatches)
         {
             Serilog.Log.Information("Providers...");
             if (providerBatches.Count > 0)
@@ -156,13 +156,13 @@ namespace DentrixDesktop.Model
                     // batch, is what gets returned.
                     if (index == providers.Count)
                     {
-                        var syn_response = await this.startPusingData(batches);
+                        var syn_response = await this.startPushingData(batches);
                         return syn_response;
                     }
 
                     batches.Add(providers[index++]);
                 }
-                var sync = await this.startPusingData(batches);
+                var sync = await this.startPushingData(batches);
                 if (sync == "suspend")
                 {
                     return sync;

@@ -9,7 +9,7 @@ namespace DentrixDesktop.Model
         /// <summary>
         /// True only when both the auth token and the connection string are non-empty.
         /// </summary>
-        public static bool savedCredentails()
+        public static bool savedCredentials()
         {
             // Only whether each value is saved is logged; the token and the connection string,
             // which may hold a password, stay out of the log.

@@ -74,7 +74,7 @@ namespace DentrixDesktop.Model
         /// Returns "1" when done or when the batch is empty, and "suspend" on a pause request. A
         /// non-numeric response is accepted unless it carries a suspend request.
         /// </summary>
-        public async Task<string> startPusingData(List<Dictionary<string, object>> staffBatches)
+        public async Task<string> startPushingData(List<Dictionary<string, object>> staffBatches)
         {
             Serilog.Log.Information("Staff Members... ");
             if (staffBatches.Count > 0)
@@ -150,16 +150,16 @@ namespace DentrixDesktop.Model
                 {
 
                     // The end check precedes Add, so the last chunk always goes through
-                    // startPusingData and its result is returned.
+                    // startPushingData and its result is returned.
                     if (index == staffMembers.Count)
                     {
-                        var syn_response = await this.startPusingData(batches);
+                        var syn_response = await this.startPushingData(batches);
                         return syn_response;
                     }
 
                     batches.Add(staffMembers[index++]);
                 }
-                var sync = await this.startPusingData(batches);
+                var sync = await this.startPushingData(batches);
                 if (sync == "suspend")
                 {
                     return sync;

@@ -238,7 +238,7 @@ namespace DentrixDesktop.Model
         /// <summary>
         /// Posts one batch. An empty batch sends nothing and returns "1".
         /// </summary>
-        public async Task<string> startPusingData(List<Dictionary<string, object>> timeClockPunchBatches)
+        public async Task<string> startPushingData(List<Dictionary<string, object>> timeClockPunchBatches)
         {
             if(timeClockPunchBatches.Count > 0)
             {
@@ -321,7 +321,7 @@ namespace DentrixDesktop.Model
        
         /// <summary>
         /// Splits the records into batches of 500 and sends them in order. An exact multiple of 500
-        /// ends with an empty final batch, which startPusingData skips.
+        /// ends with an empty final batch, which startPushingData skips.
         /// </summary>
         public async Task<string> publishTimeClockPunches(List<Dictionary<string, object>> timeClockPunches)
         {
@@ -336,12 +336,12 @@ namespace DentrixDesktop.Model
                 {
                     if (index == timeClockPunches.Count)
                     {
-                        string response=await startPusingData(timeClockPunchBatches);
+                        string response=await startPushingData(timeClockPunchBatches);
                         return response;
                     }
                     timeClockPunchBatches.Add(timeClockPunches[index++]);
                 }
-                string res= await startPusingData(timeClockPunchBatches);
+                string res= await startPushingData(timeClockPunchBatches);
 
                 if (res == "suspend")
                 {

@@ -260,7 +260,7 @@ namespace DentrixDesktop.Model
         /// Posts one batch, retrying "4"/"5" replies every 4 minutes without limit. An empty batch
         /// sends nothing.
         /// </summary>
-        public async Task<string> startPusingData(List<Dictionary<string, object>> treatmentBatches)
+        public async Task<string> startPushingData(List<Dictionary<string, object>> treatmentBatches)
         {
             if(treatmentBatches.Count > 0)
             {
@@ -346,12 +346,12 @@ namespace DentrixDesktop.Model
                 {
                     if (index == treatments.Count)
                     {
-                        string response = await startPusingData(treatmentBatches);
+                        string response = await startPushingData(treatmentBatches);
                         return response;
                     }
                     treatmentBatches.Add(treatments[index++]);
                 }
-                string res = await startPusingData(treatmentBatches);
+                string res = await startPushingData(treatmentBatches);
 
                 if (res == "suspend")
                 {

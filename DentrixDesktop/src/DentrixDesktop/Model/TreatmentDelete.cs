@@ -197,12 +197,12 @@ namespace DentrixDesktop.Model
                 treatmentsPayload.Add(treatmentPayload);
             }
 
-            string response = await this.startPusingData(treatmentsPayload);
+            string response = await this.startPushingData(treatmentsPayload);
             return response;
         }
 
 		//Pushing treatment delete indo to the cloud
-		private async Task<string> startPusingData(List<Dictionary<string, string>> transactionBatches)
+		private async Task<string> startPushingData(List<Dictionary<string, string>> transactionBatches)
         {
             Log.Information("Treatment Delete...");
             if (transactionBatches.Count > 0)

@@ -227,11 +227,11 @@ namespace ZenleRix.Model.Resources
 
             Log.Information("Transformed data: {0}", transformedData);
             // Rows of one date are all in one batch, since a date never spans two queried months.
-            var status = await startPusingData(transformedData);
+            var status = await startPushingData(transformedData);
             return status;
         }
 
-        private async Task<string> startPusingData(List<Dictionary<string, string>> appointmentBatches)
+        private async Task<string> startPushingData(List<Dictionary<string, string>> appointmentBatches)
         {
             Log.Information("Appointment Delete...");
             if (appointmentBatches.Count > 0)

@@ -203,7 +203,7 @@ namespace ZenleRix.Model.Resources
         /// "suspend". Reply "4" or "5" is alerted on and retried every four minutes with no limit.
         /// Any other number throws.
         /// </summary>
-        public async Task<string> startPusingData(List<Dictionary<string, object>> transactionBatches)
+        public async Task<string> startPushingData(List<Dictionary<string, object>> transactionBatches)
         {
             if (transactionBatches.Count > 0)
             {
@@ -267,7 +267,7 @@ namespace ZenleRix.Model.Resources
         }
         /// <summary>
         /// Splits the list into posts of 500. When the count is an exact multiple of 500, one last
-        /// empty batch is reached, and startPusingData skips it.
+        /// empty batch is reached, and startPushingData skips it.
         /// </summary>
         public async Task<string> publishReferralSources(List<Dictionary<string, object>> referralSources)
         {
@@ -286,7 +286,7 @@ namespace ZenleRix.Model.Resources
                     // returned unchanged, including "suspend".
                     if (index == referralSources.Count)
                     {
-                        var syncResult = await startPusingData(transactionBatches);
+                        var syncResult = await startPushingData(transactionBatches);
                         return syncResult;
                     }
 
@@ -295,7 +295,7 @@ namespace ZenleRix.Model.Resources
                 }
 
                 // Send the batch data for processing
-                string result = await startPusingData(transactionBatches);
+                string result = await startPushingData(transactionBatches);
 
                 // Stop when a suspend is requested
                 if (result == "suspend")

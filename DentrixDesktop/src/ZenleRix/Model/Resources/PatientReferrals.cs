@@ -173,7 +173,7 @@ namespace ZenleRix.Model.Resources
         /// Returns "1" on success or an empty batch, "suspend" when asked to pause, and throws on
         /// other numeric replies.
         /// </summary>
-        public async Task<String> startPusingData(List<Dictionary<string, object>> transactionBatches)
+        public async Task<String> startPushingData(List<Dictionary<string, object>> transactionBatches)
         {
             if (transactionBatches.Count > 0)
             {
@@ -261,7 +261,7 @@ namespace ZenleRix.Model.Resources
                 {
                     if (index == referrals.Count)
                     {
-                        string f = await startPusingData(referralBatches);
+                        string f = await startPushingData(referralBatches);
                         return f;
                     }
 
@@ -269,7 +269,7 @@ namespace ZenleRix.Model.Resources
                 }
 
                 //send batch of referrals of size BATCH_SIZE
-                string result = await startPusingData(referralBatches);
+                string result = await startPushingData(referralBatches);
                 if (result == "suspend")
                     return result;
             }
