@@ -61,7 +61,7 @@ public class ScheduleBlockService
               WHERE modified_time_stamp >= ?
               ORDER BY id";
 
-        return _dbAdapter.ExecuteScheduleBlockSqlWithParams(query, (OdbcType.DateTime, (object)timeStamp));
+        return _dbAdapter.ExecuteScheduleBlockSqlWithParams(query, (OdbcType.DateTime, timeStamp));
     }
 
     private static List<ScheduleBlockPayload> ToPayload(List<ScheduleBlockDto> dtos)

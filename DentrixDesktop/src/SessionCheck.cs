@@ -58,7 +58,6 @@ public class SessionCheck
         var runningProcesses = Process.GetProcessesByName("explorer");
         for (var i = 0; i < runningProcesses.Length; i++)
         {
-            var processes = runningProcesses[i];
             return true;
         }
 

@@ -39,11 +39,11 @@ namespace DentrixDesktop
                 int statusCode = (int)response.StatusCode;
                 // Takes the leading digit: for 404, Log10 is 2.6, which truncates to 2, and 404 /
                 // 100 = 4.
-                int truncVal = statusCode / (int)Math.Pow(10, (int)Math.Log10(statusCode));
-                if (truncVal == 5 || (truncVal == 4 && statusCode != 401))
+                int leadingDigit = statusCode / (int)Math.Pow(10, (int)Math.Log10(statusCode));
+                if (leadingDigit == 5 || (leadingDigit == 4 && statusCode != 401))
                 {
                     // refers to internal error
-                    return truncVal.ToString();
+                    return leadingDigit.ToString();
                 }
                 else
                 {

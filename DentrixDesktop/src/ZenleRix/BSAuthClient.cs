@@ -183,7 +183,7 @@ namespace ZenleRix
                         // this read throw; the helper is then killed below all the same.
                         try
                         {
-                            var response = await reader.ReadLineAsync(ct);
+                            await reader.ReadLineAsync(ct);
                             await Task.Delay(1000, ct); // Give the helper time to exit
                         }
                         catch (InvalidOperationException ex)

@@ -40,8 +40,7 @@ namespace DentrixDesktop.Model
                   "AND proclogclass = 2 AND procid >= " + id + " " +
                   "order by procid";
 
-            var result = dbAdapter.executeSql(sql, "adjustment_transactions");
-            return result;
+            return dbAdapter.executeSql(sql, "adjustment_transactions");
         }
         public Dictionary<string, object> getData(string timeStamp)
         {
@@ -51,8 +50,7 @@ namespace DentrixDesktop.Model
                 "from admin.v_proclog pl " +
                 "inner join admin.v_adjustment_types adtype on  pl.proclogorder = adtype.def_id " +
                 "where chartstatus = 90 and proclogclass = 2 and automodifiedtimestamp > ? order by procid";
-            var result = dbAdapter.executeSqlWithParams(sql, "adjustment_transactions", "@automodifiedtimestamp", timeStamp);
-            return result;
+            return dbAdapter.executeSqlWithParams(sql, "adjustment_transactions", "@automodifiedtimestamp", timeStamp);
         }
 
         public async Task<string> fetchAdjustmentTransactions(string timeStamp = null, int startFromId = 0)
@@ -210,10 +208,9 @@ namespace DentrixDesktop.Model
                     try
                     {
                         var response = await rClient.makeRequest(data_dic_str, "Adjustment Transactions ");
-                        var result = response;
-                        if (!int.TryParse(result, out var res))
+                        if (!int.TryParse(response, out var res))
                         {
-                            if (Utilities.IsSuspendSyncRequired(result))
+                            if (Utilities.IsSuspendSyncRequired(response))
                             {
 
                                 Log.Information("Suspend sync request received.");
@@ -231,7 +228,7 @@ namespace DentrixDesktop.Model
                             Log.Information("Retrying...");
                             continue;
                         }
-                        throw new Exception(result);
+                        throw new Exception(response);
                     }
                     catch (Exception x)
                     {
@@ -261,13 +258,12 @@ namespace DentrixDesktop.Model
                     {
                         // The final batch's reply is passed straight back, so a "suspend" answer
                         // there still reaches the caller.
-                        var response = await startPushingData(transactionBatches);
-                        return response;
+                        return await startPushingData(transactionBatches);
                     }
                     transactionBatches.Add(adjustmentTransactions[index++]);
                 }
-                string response2 = await startPushingData(transactionBatches);
-                if (response2 == "suspend")
+                string response = await startPushingData(transactionBatches);
+                if (response == "suspend")
                 {
                     return "suspend";
                 }

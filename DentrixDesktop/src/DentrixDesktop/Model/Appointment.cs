@@ -311,8 +311,7 @@ namespace DentrixDesktop.Model
                     // batch and returns "1" without posting.
                     if (index == appointments.Count)
                     {
-                        var pushStatus = await startPushingData(batches);
-                        return pushStatus;
+                        return await startPushingData(batches);
                     }
                     else
                     {

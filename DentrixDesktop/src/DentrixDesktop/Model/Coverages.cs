@@ -241,8 +241,7 @@ ORDER BY
                 {
                     if (index == coverages.Count)
                     {
-                        var pushStatus = await startPushingData(batches);
-                        return pushStatus;
+                        return await startPushingData(batches);
                     }
                     else
                     {

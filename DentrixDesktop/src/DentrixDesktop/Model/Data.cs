@@ -75,16 +75,16 @@ namespace DentrixDesktop.Model
                         if (timeStamp == null || IsTimeForDeletables())
                         {
                             Log.Information($"Pushing {syncTasks[index].Name}...");
-                            var result1 = await syncTasks[index].Execute();
-                            if (result1 == "suspend")
+                            var result = await syncTasks[index].Execute();
+                            if (result == "suspend")
                                 return "suspend";
                         }
                     }
                     else
                     {
                         Log.Information($"Pushing {syncTasks[index].Name}...");
-                        var result2 = await syncTasks[index].Execute();
-                        if (result2 == "suspend")
+                        var result = await syncTasks[index].Execute();
+                        if (result == "suspend")
                             return "suspend";
                     }
 
@@ -110,8 +110,8 @@ namespace DentrixDesktop.Model
                     {
                         Serilog.Log.Information("timeStamp: {0}", timeStamp);
                         Serilog.Log.Information($"Pushing deletable task: {deleteSyncTasks[index].Name}…");
-                        var yes = await deleteSyncTasks[index].Execute();
-                        if (yes == "suspend")
+                        var result = await deleteSyncTasks[index].Execute();
+                        if (result == "suspend")
                             return "suspend";
 
                         // This stores the position offset by syncTasks.Length, so the regular loop
@@ -128,8 +128,7 @@ namespace DentrixDesktop.Model
                 }
 
                 // --- Finalization (independent of deletables) ---
-                var finalization = await finalizeSync();
-                return finalization;
+                return await finalizeSync();
             }
             catch (Exception e)
             {

@@ -64,12 +64,11 @@ namespace DentrixDesktop.Model
                             // e is a fresh dictionary here, so this Add only throws when className
                             // is null, and the catch below then logs the row as skipped.
                             e.Add(className, row);
-                            var result1 = new Dictionary<string, object>
+                            return new Dictionary<string, object>
                             {
                                 {"status", status} ,
                                 {className ?? "Unknown", row}
                             };
-                            return result1;
                         }
                         else
                         {
@@ -117,13 +116,11 @@ namespace DentrixDesktop.Model
             // result[className][className]. With no rows this is an empty list and status stays
             // "success" unless a read failed.
             e.Add(className, list);
-            var result2 = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                     {"status", status} ,
                     {className ?? "Unknown", e}
             };
-
-            return result2;
         }
 
         /// <summary>
@@ -173,8 +170,7 @@ namespace DentrixDesktop.Model
                     command.CommandTimeout = 180;
                     using (OdbcDataReader reader = command.ExecuteReader())
                     {
-                        var result = this.toObject(reader);
-                        return result;
+                        return this.toObject(reader);
                     }
                 }
             }
@@ -208,8 +204,7 @@ namespace DentrixDesktop.Model
                 // The reader is not in a using block; it closes when the connection is disposed at
                 // the end of the block.
                 var reader = command.ExecuteReader();
-                var result = this.toObject(reader);
-                return result;
+                return this.toObject(reader);
                 
             }
         }

@@ -311,8 +311,7 @@ namespace DentrixDesktop.Model
                 {
                     if (index == insuranceClaims.Count)
                     {
-                        String status = await startPushingData(dataBundle);
-                        return status;
+                        return await startPushingData(dataBundle);
                     }
 
                     dataBundle.Add(insuranceClaims[index++]);

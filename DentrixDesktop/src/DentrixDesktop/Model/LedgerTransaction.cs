@@ -260,8 +260,7 @@ namespace DentrixDesktop.Model
                 {
                     if (index == ledgerTransactions.Count)
                     {
-                        String status = await startPushingData(dataBundle);
-                        return status;
+                        return await startPushingData(dataBundle);
                     }
 
                     dataBundle.Add(ledgerTransactions[index++]);

@@ -88,8 +88,8 @@ namespace DentrixDesktop.Model
             if (operatoryBatches.Count > 0)
             {
                 Dictionary<string, List<Dictionary<string, object>>> data = new Dictionary<string, List<Dictionary<string, object>>> { { "data", operatoryBatches } };
-                string data2 = JsonConvert.SerializeObject(data);
-                StringContent stringContent = new StringContent(data2, Encoding.UTF8, "application/json");
+                string json = JsonConvert.SerializeObject(data);
+                StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
                 RestClient rClient = new RestClient
                 {
                     httpMethod = httpVerb.POST,
@@ -102,13 +102,12 @@ namespace DentrixDesktop.Model
                 {
                     try
                     {
-                        var RESPONSE = await rClient.makeRequest(stringContent, "Operatories ");
-                        string breakLoopCondition = RESPONSE;
+                        string breakLoopCondition = await rClient.makeRequest(stringContent, "Operatories ");
                         int breakOnSuccess;
                         bool convertible = int.TryParse(breakLoopCondition, out breakOnSuccess);
                         if (convertible == false)
                         {
-                            if (ZenleRix.Model.Utilities.Utilities.IsSuspendSyncRequired(RESPONSE, false))
+                            if (ZenleRix.Model.Utilities.Utilities.IsSuspendSyncRequired(breakLoopCondition, false))
                             {
                                 Serilog.Log.Information("Suspend sync request received.");
                                 return "suspend";
@@ -167,8 +166,7 @@ namespace DentrixDesktop.Model
                     // result.
                     if (index == operatories.Count)
                     {
-                        var syn_response = await this.startPushingData(batches);
-                        return syn_response;
+                        return await this.startPushingData(batches);
                     }
 
                     batches.Add(operatories[index++]);

@@ -39,7 +39,7 @@ namespace DentrixDesktop.Model
         public Dictionary<string, object> getData(int id)
         {
 
-            var query = "SELECT TOP " + (5000).ToString() + " patients.patient_id, patients.patient_guid, patient_insurance.primary_insurance_carrier_id, patient_insurance.secondary_insurance_carrier_id, guarantor_balance.balance_0_30_days, guarantor_balance.balance_31_60_days, guarantor_balance.balance_61_90_days, guarantor_balance.balance_91_plus_days, patients.first_name, patients.mi, patients.last_name, patients.status, patients.gender, patients.city, patients.state, patients.zipcode, patients.mobile_phone, patients.home_phone, patients.other_phone, patients.work_phone, patients.address_line1, patients.address_line2, patients.guar_id, patients.birth_date, patients.email FROM admin.v_patients AS patients LEFT JOIN admin.v_guarantor_balance AS guarantor_balance ON patients.guar_id = guarantor_balance.guar_id LEFT JOIN admin.v_patient_insurance AS patient_insurance ON patients.patient_id = patient_insurance.patient_id WHERE patients.patient_id >= " + id.ToString() + " ORDER BY patients.patient_id";
+            var query = "SELECT TOP 5000 patients.patient_id, patients.patient_guid, patient_insurance.primary_insurance_carrier_id, patient_insurance.secondary_insurance_carrier_id, guarantor_balance.balance_0_30_days, guarantor_balance.balance_31_60_days, guarantor_balance.balance_61_90_days, guarantor_balance.balance_91_plus_days, patients.first_name, patients.mi, patients.last_name, patients.status, patients.gender, patients.city, patients.state, patients.zipcode, patients.mobile_phone, patients.home_phone, patients.other_phone, patients.work_phone, patients.address_line1, patients.address_line2, patients.guar_id, patients.birth_date, patients.email FROM admin.v_patients AS patients LEFT JOIN admin.v_guarantor_balance AS guarantor_balance ON patients.guar_id = guarantor_balance.guar_id LEFT JOIN admin.v_patient_insurance AS patient_insurance ON patients.patient_id = patient_insurance.patient_id WHERE patients.patient_id >= " + id.ToString() + " ORDER BY patients.patient_id";
             return dbAdapter.executeSql(query, "patient");
         }
 
@@ -250,8 +250,8 @@ namespace DentrixDesktop.Model
 
                 //implementing try-catch block for request
                 Dictionary<string, List<Dictionary<string, object>>> data = new Dictionary<string, List<Dictionary<string, object>>> { { "data", patientBatches } };
-                string data2 = JsonConvert.SerializeObject(data);
-                StringContent stringContent = new StringContent(data2, Encoding.UTF8, "application/json");
+                string json = JsonConvert.SerializeObject(data);
+                StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
 
 
                 RestClient rClient = new RestClient
@@ -264,13 +264,12 @@ namespace DentrixDesktop.Model
                 {
                     try
                     {
-                        var RESPONSE = await rClient.makeRequest(stringContent, "Patients ");
-                        string breakLoopCondition = RESPONSE;
+                        string breakLoopCondition = await rClient.makeRequest(stringContent, "Patients ");
                         int breakOnSuccess;
                         bool convertible = int.TryParse(breakLoopCondition, out breakOnSuccess);
                         if (convertible == false)
                         {
-                            if (ZenleRix.Model.Utilities.Utilities.IsSuspendSyncRequired(RESPONSE, false))
+                            if (ZenleRix.Model.Utilities.Utilities.IsSuspendSyncRequired(breakLoopCondition, false))
                             {
                                 Serilog.Log.Information("Suspend sync request received.");
                                 return "suspend";
@@ -324,8 +323,7 @@ namespace DentrixDesktop.Model
 
                     if (index == patients.Count)
                     {
-                        var syn_response = await this.startPushingData(batches);
-                        return syn_response;
+                        return await this.startPushingData(batches);
                     }
 
                     batches.Add(patients[index++]);

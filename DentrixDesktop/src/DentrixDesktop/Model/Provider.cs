@@ -79,8 +79,8 @@ namespace DentrixDesktop.Model
             if (providerBatches.Count > 0)
             {
                 Dictionary<string, List<Dictionary<string, object>>> data = new Dictionary<string, List<Dictionary<string, object>>> { { "data", providerBatches } };
-                string data2 = JsonConvert.SerializeObject(data);
-                StringContent stringContent = new StringContent(data2, Encoding.UTF8, "application/json");
+                string json = JsonConvert.SerializeObject(data);
+                StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
                 RestClient rClient = new RestClient
                 {
                     httpMethod = httpVerb.POST,
@@ -91,15 +91,14 @@ namespace DentrixDesktop.Model
                 {
                     try
                     {
-                        var RESPONSE = await rClient.makeRequest(stringContent, "Providers ");
-                        string breakLoopCondition = RESPONSE;
+                        string breakLoopCondition = await rClient.makeRequest(stringContent, "Providers ");
                         int breakOnSuccess;
                         bool convertible = int.TryParse(breakLoopCondition, out breakOnSuccess);
                         if (convertible == false)
                         {
                             
 
-                            if (ZenleRix.Model.Utilities.Utilities.IsSuspendSyncRequired(RESPONSE, false))
+                            if (ZenleRix.Model.Utilities.Utilities.IsSuspendSyncRequired(breakLoopCondition, false))
                             {
                                 Serilog.Log.Information("Suspend sync request received.");
                                 return "suspend";
@@ -156,8 +155,7 @@ namespace DentrixDesktop.Model
                     // batch, is what gets returned.
                     if (index == providers.Count)
                     {
-                        var syn_response = await this.startPushingData(batches);
-                        return syn_response;
+                        return await this.startPushingData(batches);
                     }
 
                     batches.Add(providers[index++]);

@@ -44,9 +44,7 @@ namespace DentrixDesktop.Model
 
             rClient.httpMethod = httpVerb.GET;
             rClient.endPoint = "practice";
-            var RESPONSE = await rClient.makeGetRequest("Normal Sync ");
-            string response = RESPONSE;
-            string customizedErrorMessage = response;
+            string response = await rClient.makeGetRequest("Normal Sync ");
             try
             {
                 
@@ -132,29 +130,27 @@ namespace DentrixDesktop.Model
             }
             catch(Exception Ex)
             {
-                Serilog.Log.Error("Error during sync start in refresher:\nCustomized error: {0} \nError Message: {1} \nStachtrace: {2}", customizedErrorMessage, Ex.Message, Ex.StackTrace);
+                Serilog.Log.Error("Error during sync start in refresher:\nCustomized error: {0} \nError Message: {1} \nStachtrace: {2}", response, Ex.Message, Ex.StackTrace);
                 
                 // A bare "401" is returned on its own, without the exception text.
-                if(customizedErrorMessage == "401")
+                if(response == "401")
                 {
-                    return customizedErrorMessage;
+                    return response;
                 }
                 else
                 {
-                    return Ex.Message + "\n\n" + Ex.InnerException +"\n\n" + Ex.StackTrace + "\n\nServerRequestResponseCode: " + customizedErrorMessage +"\n";
+                    return Ex.Message + "\n\n" + Ex.InnerException +"\n\n" + Ex.StackTrace + "\n\nServerRequestResponseCode: " + response +"\n";
                 }
             }
 
             // Reached only when the settings response parsed without error.
-            var performTran = await performTransactions();
-            return performTran;
+            return await performTransactions();
         }
 
         public async Task<string> performTransactions()
         {
-            Data dateTimeStamp = new Data(_applicationLifetime);
-            string s = await dateTimeStamp.Sync(this.timeStamp);
-            return s;
+            Data data = new Data(_applicationLifetime);
+            return await data.Sync(this.timeStamp);
         }
 
     }

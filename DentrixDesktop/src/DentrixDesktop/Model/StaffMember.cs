@@ -80,8 +80,8 @@ namespace DentrixDesktop.Model
             if (staffBatches.Count > 0)
             {
                 Dictionary<string, List<Dictionary<string, object>>> data = new Dictionary<string, List<Dictionary<string, object>>> { { "data", staffBatches } };
-                string data2 = JsonConvert.SerializeObject(data);
-                StringContent stringContent = new StringContent(data2, Encoding.UTF8, "application/json");
+                string json = JsonConvert.SerializeObject(data);
+                StringContent stringContent = new StringContent(json, Encoding.UTF8, "application/json");
                 RestClient rClient = new RestClient
                 {
                     httpMethod = httpVerb.POST,
@@ -92,13 +92,12 @@ namespace DentrixDesktop.Model
                 {
                     try
                     {
-                        var RESPONSE = await rClient.makeRequest(stringContent, "Staff Members ");
-                        string breakLoopCondition = RESPONSE; 
+                        string breakLoopCondition = await rClient.makeRequest(stringContent, "Staff Members ");
                         int breakOnSuccess;
                         bool convertible = int.TryParse(breakLoopCondition, out breakOnSuccess);
                         if(convertible == false)
                         {
-                            if (ZenleRix.Model.Utilities.Utilities.IsSuspendSyncRequired(RESPONSE, false))
+                            if (ZenleRix.Model.Utilities.Utilities.IsSuspendSyncRequired(breakLoopCondition, false))
                             {
                                 Serilog.Log.Information("Suspend sync request received.");
                                 return "suspend";
@@ -153,8 +152,7 @@ namespace DentrixDesktop.Model
                     // startPushingData and its result is returned.
                     if (index == staffMembers.Count)
                     {
-                        var syn_response = await this.startPushingData(batches);
-                        return syn_response;
+                        return await this.startPushingData(batches);
                     }
 
                     batches.Add(staffMembers[index++]);

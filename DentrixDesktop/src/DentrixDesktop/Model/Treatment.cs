@@ -346,8 +346,7 @@ namespace DentrixDesktop.Model
                 {
                     if (index == treatments.Count)
                     {
-                        string response = await startPushingData(treatmentBatches);
-                        return response;
+                        return await startPushingData(treatmentBatches);
                     }
                     treatmentBatches.Add(treatments[index++]);
                 }

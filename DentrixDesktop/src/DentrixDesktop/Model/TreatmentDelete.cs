@@ -71,8 +71,7 @@ namespace DentrixDesktop.Model
                 {
                     DateTime startDate = Convert.ToDateTime(treatmentStartDateRecord[0]["procdate"].ToString(), CultureInfo.InvariantCulture);
 
-                    string response = await this.performTask(startDate);
-                    return response;
+                    return await this.performTask(startDate);
                 }
             }
             else if (timeStamp != null)
@@ -80,8 +79,7 @@ namespace DentrixDesktop.Model
 				DateTime startDate = Convert.ToDateTime(timeStamp, CultureInfo.InvariantCulture);
 				DateTime startDateWithGraceDays = startDate.AddDays(-Selnevik.Model.MessageBroadcast.refresher.grace_days);
 
-				string response = await this.performTask(startDateWithGraceDays);
-                return response;
+				return await this.performTask(startDateWithGraceDays);
             }
 
             return "1";
@@ -148,8 +146,7 @@ namespace DentrixDesktop.Model
 			if (treatmentDeleteRecord.Count != 0)
             {
 
-                string response = await payload(treatmentDelete);
-                return response;
+                return await payload(treatmentDelete);
             }
             return "1";
         }
@@ -197,8 +194,7 @@ namespace DentrixDesktop.Model
                 treatmentsPayload.Add(treatmentPayload);
             }
 
-            string response = await this.startPushingData(treatmentsPayload);
-            return response;
+            return await this.startPushingData(treatmentsPayload);
         }
 
 		//Pushing treatment delete indo to the cloud

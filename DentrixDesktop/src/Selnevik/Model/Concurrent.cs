@@ -38,23 +38,23 @@ namespace Selnevik.Model
             var restClient = new RestClient();
             restClient.httpMethod = httpVerb.GET;
             restClient.endPoint = "practice";
-            var errors = await restClient.makeGetRequest("Concurrent ");  // calls the api to check if it requires concurrency.
+            var response = await restClient.makeGetRequest("Concurrent ");  // calls the api to check if it requires concurrency.
             var jsonObject = new JObject();
             try
             {
                 // The suspend check runs on the raw response before parsing, so a suspend reply
                 // that is not JSON still stops the sync.
-                if (errors.IsSuspendSyncRequired())
+                if (response.IsSuspendSyncRequired())
                 {
                     Log.Information("Suspend sync request received.");
                     return "suspend";
                 }
-                jsonObject = JObject.Parse(errors);
+                jsonObject = JObject.Parse(response);
                 // Any missing level under data or attributes makes the indexer return null and the
                 // next index throws, which lands in the catch below.
                 var provider = (string?)jsonObject["data"]["attributes"]["data_provider"];
                 var last_sync = (string?)jsonObject["data"]["attributes"]["last_sync"]; 
-                var concurrent = (string?)jsonObject["data"]["attributes"]["checkpoint_resource"];
+                var checkpointResource = (string?)jsonObject["data"]["attributes"]["checkpoint_resource"];
                 var checkpointOffset = (string?)jsonObject["data"]["attributes"]["checkpoint_offset"];
                 // Kept on the instance so later calls on this object can read the country from the
                 // most recent response.
@@ -67,13 +67,11 @@ namespace Selnevik.Model
 
                 var appVersion = Details.version();
 
-                string latestVersion = string.Empty;
-           
-                latestVersion = (await Utilities.GetWithRetryAsync(ZenleRix.Properties.Settings.Default.versionUrl)).Trim();
+                string latestVersion = (await Utilities.GetWithRetryAsync(ZenleRix.Properties.Settings.Default.versionUrl)).Trim();
                
                 // Resource names are split on commas without trimming, so "patients, appointments"
                 // yields " appointments", which matches no case and is skipped.
-                var allResources = concurrent?.Split(',');
+                var allResources = checkpointResource?.Split(',');
 
                 Log.Information("Latest version: {0}", latestVersion);
                 Log.Information("App version: {0}", appVersion);
@@ -96,8 +94,7 @@ namespace Selnevik.Model
                         }
                     }
                     // Completion is reported even if some resources returned error text.
-                    var res1 = await updateToServerCompleted();
-                    return res1;
+                    return await updateToServerCompleted();
                 }
             }
             catch (Exception ex)
@@ -105,7 +102,7 @@ namespace Selnevik.Model
                 Utilities.LogDetailedException(ex);     // Log the detailed exception information
                 // The raw API response is appended so the caller sees what the server sent
                 // alongside the exception.
-                return "Concurrent Error Message: " + ex.Message + "\n\nInnerException: " + ex.InnerException + "\n\nStackTrace: " + ex.StackTrace + "\n\n" + ex + "\n\nErrors: " + errors;
+                return "Concurrent Error Message: " + ex.Message + "\n\nInnerException: " + ex.InnerException + "\n\nStackTrace: " + ex.StackTrace + "\n\n" + ex + "\n\nErrors: " + response;
             }
             return "-1";
         }
@@ -121,90 +118,69 @@ namespace Selnevik.Model
                 switch (resource)
                 {
                     case "providers":
-                        var p = await new Provider().fetchProviders();
-                        return p;
+                        return await new Provider().fetchProviders();
 
                     case "staff_members":
 
-                        var sm = await new StaffMember().fetchStaffMembers();
-                        return sm;
+                        return await new StaffMember().fetchStaffMembers();
 
                     case "operatories":
 
-                        var op = await new Operatories().fetchOperatories();
-                        return op;
+                        return await new Operatories().fetchOperatories();
 
                     case "procedure_codes":
-                        var pc = await new ProcedureCodes().FetchProcedureCodes();
-                        return pc;
+                        return await new ProcedureCodes().FetchProcedureCodes();
 
                     case "default_schedules":
-                        var ds = await new DefaultSchedules().FetchAllDefaultSchedules();
-                        return ds;
+                        return await new DefaultSchedules().FetchAllDefaultSchedules();
 
                     case "schedules":
-                        var sc = await new SchedulesExceptions().FetchAllExceptions();
-                        return sc;
+                        return await new SchedulesExceptions().FetchAllExceptions();
 
                     case "time_clock_punches":
-                        var tc = await new TimeClockPunch().fetchTimeClockPunches();
-                        return tc;
+                        return await new TimeClockPunch().fetchTimeClockPunches();
 
                     case "patients":
-                        var pt = await new Patient().fetchPatients();
-                        return pt;
+                        return await new Patient().fetchPatients();
 
                     case "patient_referral_sources":
-                        var prs = await new PatientReferralSources().fetchPatientReferralSources();
-                        return prs;
+                        return await new PatientReferralSources().fetchPatientReferralSources();
 
                     case "patient_referrals":
-                        var pp = await new PatientReferrals().fetchPatientReferrals();
-                        return pp;
+                        return await new PatientReferrals().fetchPatientReferrals();
 
                     case "coverages":
-                        var cov = await new Coverages().fetchCoverages();
-                        return cov;
+                        return await new Coverages().fetchCoverages();
 
                     case "appointments":
-                        var ap = await new Appointment().fetchAppointments();
-                        return ap;
+                        return await new Appointment().fetchAppointments();
 
                     case "schedule_blocks":
-                        var sb = await new ScheduleBlockService().FetchScheduleBlocksAsync();
-                        return sb;
+                        return await new ScheduleBlockService().FetchScheduleBlocksAsync();
 
                     case "treatments":
-                        var tr = await new Treatment().fetchTreatments();
-                        return tr;
+                        return await new Treatment().fetchTreatments();
 
                     case "ledger_transactions":
-                        var ltr = await new LedgerTransaction().fetchLedgerTransactions();
-                        return ltr;
+                        return await new LedgerTransaction().fetchLedgerTransactions();
 
                     case "adjustments":
-                        var rr = await new Adjustment().fetchAdjustmentTransactions();
-                        return rr;
+                        return await new Adjustment().fetchAdjustmentTransactions();
 
                     case "insurance_carriers":
-                        var ic = await new InsuranceCarrier().fetchInsuranceCarriers();
-                        return ic;
+                        return await new InsuranceCarrier().fetchInsuranceCarriers();
 
                     case "insurance_claims":
-                        var iclaim = await new InsuranceClaim().fetchInsuranceClaims();
-                        return iclaim;
+                        return await new InsuranceClaim().fetchInsuranceClaims();
 
                     case "delete_ledger_transactions":
-                        var dlr = await new LedgerDelete().fetchLedgerDelete(null, true);
-                        return dlr;
+                        return await new LedgerDelete().fetchLedgerDelete(null, true);
 
                     case "delete_treatments":
-                        var dtr = await new TreatmentDelete().fetchTreatmentDelete(null, true);
-                        return dtr;
+                        return await new TreatmentDelete().fetchTreatmentDelete(null, true);
 
                     case "delete_appointments":
-                        var dapp = await new AppointmentDelete().fetchAppointmentDelete(null, true);
-                        return dapp;
+                        return await new AppointmentDelete().fetchAppointmentDelete(null, true);
                 }
                 return "-1";
             }
@@ -222,9 +198,9 @@ namespace Selnevik.Model
         {
             try
             {
-                object t = new { };
+                object payload = new { };
 
-                var json = JsonConvert.SerializeObject(t);
+                var json = JsonConvert.SerializeObject(payload);
                 var data = new StringContent(json, Encoding.UTF8, "application/json");
                 var rClient = new RestClient();
                 rClient.httpMethod = httpVerb.PATCH;

@@ -13,8 +13,7 @@ namespace Selnevik.Model
             Assembly assembly = Assembly.GetExecutingAssembly();
 
             // Get the version
-            string version = assembly.GetName().Version.ToString();
-            return version;
+            return assembly.GetName().Version.ToString();
         }
     }
 }

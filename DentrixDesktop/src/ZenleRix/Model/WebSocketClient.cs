@@ -540,7 +540,7 @@ namespace ZenleRix.Model
                 // The reply echoes the request's "message", "metadata" and "requester_id" so the
                 // platform can match it to the request that caused it. Metadata that is not valid
                 // JSON is echoed as a string.
-                var identifier2 = new
+                var replyData = new
                 {
                     success = succeed,
                     response = responseObj,
@@ -557,11 +557,11 @@ namespace ZenleRix.Model
                 {
                     command = "message",
                     identifier = JsonConvert.SerializeObject(identifier),
-                    data = JsonConvert.SerializeObject(identifier2)
+                    data = JsonConvert.SerializeObject(replyData)
                 };
 
                 var refreshMessageOutPut = JsonConvert.SerializeObject(refreshMessage, Formatting.Indented);
-                var buffer = Encoding.UTF8.GetBytes(refreshMessageOutPut.ToString());
+                var buffer = Encoding.UTF8.GetBytes(refreshMessageOutPut);
 
                 await _sendLock.WaitAsync(_cancellationTokenSource.Token);
                 try

@@ -18,10 +18,10 @@ namespace Selnevik.Model.Alert
             restClient.httpMethod = httpVerb.POST;
             restClient.endPoint = "practice/alert";
 
-            object t = new { title, body };
+            object payload = new { title, body };
             try
             {
-                var json = JsonConvert.SerializeObject(t);
+                var json = JsonConvert.SerializeObject(payload);
                 var data = new StringContent(json, Encoding.UTF8, "application/json");
 
                 var errors = await restClient.makeRequest(data, "");

@@ -227,8 +227,7 @@ namespace ZenleRix.Model.Resources
 
             Log.Information("Transformed data: {0}", transformedData);
             // Rows of one date are all in one batch, since a date never spans two queried months.
-            var status = await startPushingData(transformedData);
-            return status;
+            return await startPushingData(transformedData);
         }
 
         private async Task<string> startPushingData(List<Dictionary<string, string>> appointmentBatches)

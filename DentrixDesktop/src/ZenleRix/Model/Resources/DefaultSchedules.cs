@@ -75,8 +75,7 @@ namespace ZenleRix.Model.Resources
                 }
 
                 var batches = CreateBatches(payloadDtos, PUSH_BATCH_SIZE);
-                var result = await PublishBatches(batches, "data/default_schedules");
-                return result;
+                return await PublishBatches(batches, "data/default_schedules");
             }
             catch (Exception e)
             {
@@ -129,8 +128,7 @@ namespace ZenleRix.Model.Resources
                 }
 
                 var batches = CreateBatches(allPayloadDtos, PUSH_BATCH_SIZE);
-                var result = await PublishBatches(batches, "data/default_schedules");
-                return result;
+                return await PublishBatches(batches, "data/default_schedules");
             }
             catch (Exception e)
             {
@@ -153,7 +151,7 @@ namespace ZenleRix.Model.Resources
             var query = "call admin.sp_getoperatoryschedule(?)";
             // The id is passed as a bound parameter to the "?" placeholder rather than joined into
             // the text.
-            var resp = _dbAdapter.executeSqlWithParams(query, "operatory_default_schedules", (System.Data.Odbc.OdbcType.VarChar, (object)operatoryId));
+            var resp = _dbAdapter.executeSqlWithParams(query, "operatory_default_schedules", (System.Data.Odbc.OdbcType.VarChar, operatoryId));
             return ExtractRows(resp, "operatory_default_schedules");
         }
 

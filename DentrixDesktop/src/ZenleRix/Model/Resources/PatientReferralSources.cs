@@ -286,8 +286,7 @@ namespace ZenleRix.Model.Resources
                     // returned unchanged, including "suspend".
                     if (index == referralSources.Count)
                     {
-                        var syncResult = await startPushingData(transactionBatches);
-                        return syncResult;
+                        return await startPushingData(transactionBatches);
                     }
 
                     // Add the referralSources to the Batch

@@ -203,16 +203,16 @@ namespace ZenleRix.Model.Resources
                 {
                     try
                     {
-                        var att = await rClient.makeRequest(data, "Referrals " );
+                        var response = await rClient.makeRequest(data, "Referrals " );
                         try
                         {
                             // A reply that fails to parse as a number is either a suspend request
                             // or counts as success.
-                            var value = Int32.Parse(att);
+                            var value = Int32.Parse(response);
                         }
                         catch
                         {
-                            if (Utilities.Utilities.IsSuspendSyncRequired(att, false))
+                            if (Utilities.Utilities.IsSuspendSyncRequired(response, false))
                             {
                                 Log.Information("Referrals: Suspend sync request received.");
                                 return "suspend";
@@ -222,10 +222,10 @@ namespace ZenleRix.Model.Resources
                         
                         // Codes "4" and "5" alert staff, wait four minutes, then post the same
                         // content again with no limit on attempts.
-                        if (att == "5" || att == "4")
+                        if (response == "5" || response == "4")
                         {
-                            Log.Error("Error code in response: {0}", att);
-                            alert.post("Error in data pushing request response " + att, "Selnevik Referrals").Wait();
+                            Log.Error("Error code in response: {0}", response);
+                            alert.post("Error in data pushing request response " + response, "Selnevik Referrals").Wait();
 
                             await Task.Delay(4 * 60 * 1000);
 
@@ -233,7 +233,7 @@ namespace ZenleRix.Model.Resources
                             continue;
                         }
                         else
-                            throw new Exception(att);
+                            throw new Exception(response);
                     }
                     catch (Exception e)
                     {
@@ -261,8 +261,7 @@ namespace ZenleRix.Model.Resources
                 {
                     if (index == referrals.Count)
                     {
-                        string f = await startPushingData(referralBatches);
-                        return f;
+                        return await startPushingData(referralBatches);
                     }
 
                     referralBatches.Add(referrals[index++]);

@@ -26,7 +26,7 @@ namespace ZenleRix.Model.Resources
                 var resp = timeStamp == null
                     ? _dbAdapter.executeSql(sql + " order by exception_id", Caller)
                     : _dbAdapter.executeSqlWithParams(sql + " where automodifiedtimestamp >= ? order by exception_id",
-                        Caller, (OdbcType.DateTime, (object)timeStamp));
+                        Caller, (OdbcType.DateTime, timeStamp));
 
                 var rows = (List<Dictionary<string, object>>)((Dictionary<string, object>)resp[Caller])[Caller];
                 if (rows.Count == 0)

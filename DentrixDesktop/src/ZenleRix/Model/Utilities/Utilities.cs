@@ -121,8 +121,7 @@ public static class Utilities
                 using var client = new HttpClient(handler);
                 client.Timeout = TimeSpan.FromSeconds(30);
 
-                var result = await client.GetStringAsync(url);
-                return result;
+                return await client.GetStringAsync(url);
             }
             // HttpClient wraps a failed TLS handshake in an HttpRequestException.
             catch (Exception ex) when ((ex is AuthenticationException || ex.InnerException is AuthenticationException) && i < maxRetries - 1)
