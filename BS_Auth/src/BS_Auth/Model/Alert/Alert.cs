@@ -30,7 +30,7 @@ namespace BS_Auth.Model.Alert
             try
             {
                 StringContent sc = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
-                String str = await rc.makeRequest(sc);
+                String response = await rc.makeRequest(sc);
 
                 int alertResponse = -1;
 
@@ -38,7 +38,7 @@ namespace BS_Auth.Model.Alert
                 {
                     // A reply that is not an integer leaves -1, the same as an explicit -1 from
                     // the backend.
-                    alertResponse = int.Parse(str);
+                    alertResponse = int.Parse(response);
                 }
 
                 catch { }
