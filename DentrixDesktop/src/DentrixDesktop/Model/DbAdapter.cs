@@ -41,7 +41,7 @@ namespace DentrixDesktop.Model
                 colNames.Add(reader.GetName(i));
             }
 
-            var e = new Dictionary<string, object> { };
+            var rowsByClass = new Dictionary<string, object> { };
             var status = "success"; // set to error if any exception occurs while reading this request 
             // The outer try covers reader.Read() itself, so a row the driver cannot read is logged
             // and the loop moves on instead of aborting the whole page. A second failed Read in a
@@ -61,9 +61,9 @@ namespace DentrixDesktop.Model
                         var row = SerializeRow(colNames, reader);
                         if (!multipleItems)
                         {
-                            // e is a fresh dictionary here, so this Add only throws when className
-                            // is null, and the catch below then logs the row as skipped.
-                            e.Add(className, row);
+                            // rowsByClass is a fresh dictionary here, so this Add only throws when
+                            // className is null, and the catch below then logs the row as skipped.
+                            rowsByClass.Add(className, row);
                             return new Dictionary<string, object>
                             {
                                 {"status", status} ,
@@ -115,11 +115,11 @@ namespace DentrixDesktop.Model
             // The rows are nested one level deeper than in single-row mode, so callers read
             // result[className][className]. With no rows this is an empty list and status stays
             // "success" unless a read failed.
-            e.Add(className, list);
+            rowsByClass.Add(className, list);
             return new Dictionary<string, object>
             {
                     {"status", status} ,
-                    {className ?? "Unknown", e}
+                    {className ?? "Unknown", rowsByClass}
             };
         }
 

@@ -48,37 +48,37 @@ namespace DentrixDesktop.Model
             try
             {
                 
-                JObject o = JObject.Parse(response);
+                JObject practice = JObject.Parse(response);
 
                 
-                string last_sync = (string)o["data"]["attributes"]["last_sync"];
+                string last_sync = (string)practice["data"]["attributes"]["last_sync"];
 
               
-                this.country = (string)o["data"]["attributes"]["country"];
+                this.country = (string)practice["data"]["attributes"]["country"];
 
                 
-                this.web_version = (string)o["data"]["attributes"]["version"];
+                this.web_version = (string)practice["data"]["attributes"]["version"];
 
 
-                this.version_id = (string)o["data"]["attributes"]["version_id"];
+                this.version_id = (string)practice["data"]["attributes"]["version_id"];
 
 
                 
-                this.grace_days = (int)o["data"]["attributes"]["selnevik_grace_days"];
+                this.grace_days = (int)practice["data"]["attributes"]["selnevik_grace_days"];
 
                 // The server sends minutes. For example, 5 becomes 5*60*1000 = 300000 ms.
-                this.refresh_interval = (int)o["data"]["attributes"]["selnevik_refresh_interval"] * 60 * 1000;
+                this.refresh_interval = (int)practice["data"]["attributes"]["selnevik_refresh_interval"] * 60 * 1000;
 
-                this.deletable_interval = (int)o["data"]["attributes"]["selnevik_deletable_interval"];
+                this.deletable_interval = (int)practice["data"]["attributes"]["selnevik_deletable_interval"];
 
               
-                this.dataProvider = (string)o["data"]["attributes"]["data_provider"];
+                this.dataProvider = (string)practice["data"]["attributes"]["data_provider"];
 
                 // Also sent in minutes and stored in ms. It is saved right away, so it persists
                 // even if a later step fails.
-                ZenleRix.Properties.Settings.Default.logoutRetryInterval = (int)o["data"]["attributes"]["selnevik_retry_interval"] * 60 * 1000;
+                ZenleRix.Properties.Settings.Default.logoutRetryInterval = (int)practice["data"]["attributes"]["selnevik_retry_interval"] * 60 * 1000;
                 ZenleRix.Properties.Settings.Default.Save();
-                var practiceName = (string)o["data"]["attributes"]["title"];
+                var practiceName = (string)practice["data"]["attributes"]["title"];
 
                 Serilog.Log.Information("Remote Practice Name: {0}", practiceName);
 

@@ -39,8 +39,8 @@ namespace ZenleRix.WriteBack
                 // executeSql is synchronous, so it is run on the thread pool. The token only stops
                 // the work if it is cancelled before the task starts. That cancellation lands in
                 // the general catch and comes back as a failed result, not as a thrown exception.
-                var d = await Task.Run(() => _db.executeSql($"call admin.sp_createpatient({safe})", "sp_createpatient"), token);
-                if (d == null)
+                var dbResult = await Task.Run(() => _db.executeSql($"call admin.sp_createpatient({safe})", "sp_createpatient"), token);
+                if (dbResult == null)
                 {
                     result.Success = false;
                     result.Message = "No response from Dentrix DB.";
@@ -50,10 +50,10 @@ namespace ZenleRix.WriteBack
                 // Success is signalled only by a top-level "status" equal to "success". The rows
                 // are read from a dictionary stored under the caller name, which in turn holds the
                 // row list under the same name.
-                if (d.TryGetValue("status", out var status) && status?.ToString() == "success")
+                if (dbResult.TryGetValue("status", out var status) && status?.ToString() == "success")
                 {
-                    d = d["sp_createpatient"] as Dictionary<string, object>;
-                    var rows = d["sp_createpatient"] as List<Dictionary<string, object>>;
+                    dbResult = dbResult["sp_createpatient"] as Dictionary<string, object>;
+                    var rows = dbResult["sp_createpatient"] as List<Dictionary<string, object>>;
                     
                     if (rows != null && rows.Count > 0)
                     {
@@ -84,7 +84,7 @@ namespace ZenleRix.WriteBack
                 else
                 {
                     result.Success = false;
-                    result.Message = $"Dentrix returned: {SerializeResult(d)}";
+                    result.Message = $"Dentrix returned: {SerializeResult(dbResult)}";
                     return result;
                 }
             }
@@ -128,18 +128,18 @@ namespace ZenleRix.WriteBack
                 
                 Log.Information("[DentrixWrite] Calling sp_addpatientappointment with XML length {Length}", xml.Length);
                 
-                var d = await Task.Run(() => _db.executeSql($"call admin.sp_addpatientappointment({safe}, '{note}')", "sp_addpatientappointment"), token);
-                if (d == null)
+                var dbResult = await Task.Run(() => _db.executeSql($"call admin.sp_addpatientappointment({safe}, '{note}')", "sp_addpatientappointment"), token);
+                if (dbResult == null)
                 {
                     result.Success = false;
                     result.Message = "No response from Dentrix DB.";
                     return result;
                 }
 
-                if (d.TryGetValue("status", out var status) && status?.ToString() == "success")
+                if (dbResult.TryGetValue("status", out var status) && status?.ToString() == "success")
                 {
-                    d = d["sp_addpatientappointment"] as Dictionary<string, object>;
-                    var rows = d["sp_addpatientappointment"] as List<Dictionary<string, object>>;
+                    dbResult = dbResult["sp_addpatientappointment"] as Dictionary<string, object>;
+                    var rows = dbResult["sp_addpatientappointment"] as List<Dictionary<string, object>>;
                     
                     if (rows != null && rows.Count > 0)
                     {
@@ -162,7 +162,7 @@ namespace ZenleRix.WriteBack
                 else
                 {
                     result.Success = false;
-                    result.Message = $"Dentrix returned: {SerializeResult(d)}";
+                    result.Message = $"Dentrix returned: {SerializeResult(dbResult)}";
                     return result;
                 }
             }
@@ -278,15 +278,15 @@ namespace ZenleRix.WriteBack
                 Log.Information("[DentrixWrite] Calling sp_editpatientappointment for appointment {AppointmentId} with XML length {Length}", 
                     apptUpdate.AppointmentId, xml.Length);
                 
-                var d = await Task.Run(() => _db.executeSql($"call admin.sp_editpatientappointment({safe}, '{note}')", "sp_editpatientappointment"), token);
-                if (d == null)
+                var dbResult = await Task.Run(() => _db.executeSql($"call admin.sp_editpatientappointment({safe}, '{note}')", "sp_editpatientappointment"), token);
+                if (dbResult == null)
                 {
                     result.Success = false;
                     result.Message = "No response from Dentrix DB.";
                     return result;
                 }
 
-                if (d.TryGetValue("status", out var status) && status?.ToString() == "success")
+                if (dbResult.TryGetValue("status", out var status) && status?.ToString() == "success")
                 {
                     result.Success = true;
                     result.Message = "Appointment updated successfully";
@@ -296,7 +296,7 @@ namespace ZenleRix.WriteBack
                 else
                 {
                     result.Success = false;
-                    result.Message = $"Dentrix returned: {SerializeResult(d)}";
+                    result.Message = $"Dentrix returned: {SerializeResult(dbResult)}";
                     return result;
                 }
             }
@@ -343,16 +343,16 @@ namespace ZenleRix.WriteBack
                     appointmentId, statusDefinitionId);
                 // Both arguments are numeric types, so they go into the call unquoted.
                 var sql = $"call admin.sp_setappointmentstatus({appointmentId}, {statusDefinitionId})";
-                var d = await Task.Run(() => _db.executeSql(sql, "sp_setappointmentstatus"), token);
+                var dbResult = await Task.Run(() => _db.executeSql(sql, "sp_setappointmentstatus"), token);
                 
-                if (d == null)
+                if (dbResult == null)
                 {
                     result.Success = false;
                     result.Message = "No response from Dentrix DB.";
                     return result;
                 }
 
-                if (d.TryGetValue("status", out var status) && status?.ToString() == "success")
+                if (dbResult.TryGetValue("status", out var status) && status?.ToString() == "success")
                 {
                     result.Success = true;
                     result.Message = "Appointment status updated successfully";
@@ -363,7 +363,7 @@ namespace ZenleRix.WriteBack
                 else
                 {
                     result.Success = false;
-                    result.Message = $"Dentrix returned: {SerializeResult(d)}";
+                    result.Message = $"Dentrix returned: {SerializeResult(dbResult)}";
                     return result;
                 }
             }
@@ -412,26 +412,26 @@ namespace ZenleRix.WriteBack
                 
                 // Query the actual status codes from Dentrix
                 var sql = "SELECT defid, descript FROM admin.v_appt_status_codes ORDER BY defid";
-                var d = await Task.Run(() => _db.executeSql(sql, "v_appt_status_codes"), token);
+                var dbResult = await Task.Run(() => _db.executeSql(sql, "v_appt_status_codes"), token);
                 
-                if (d == null)
+                if (dbResult == null)
                 {
                     result.Success = false;
                     result.Message = "No response from Dentrix DB while looking up status codes.";
                     return result;
                 }
                 
-                if (!d.TryGetValue("status", out var status) || status?.ToString() != "success")
+                if (!dbResult.TryGetValue("status", out var status) || status?.ToString() != "success")
                 {
                     result.Success = false;
-                    result.Message = $"Failed to query status codes: {SerializeResult(d)}";
+                    result.Message = $"Failed to query status codes: {SerializeResult(dbResult)}";
                     return result;
                 }
                 
-                d = d["v_appt_status_codes"] as Dictionary<string, object>;
+                dbResult = dbResult["v_appt_status_codes"] as Dictionary<string, object>;
                 // A missing or non-dictionary entry is treated as an extraction failure rather
                 // than an empty list.
-                if (d == null || !d.TryGetValue("v_appt_status_codes", out var statusObj))
+                if (dbResult == null || !dbResult.TryGetValue("v_appt_status_codes", out var statusObj))
                 {
                     result.Success = false;
                     result.Message = "Unable to extract status codes from query result.";
@@ -655,16 +655,16 @@ namespace ZenleRix.WriteBack
                 Log.Information("[DentrixWrite] Calling sp_deleteappointment_ddp for appointment {AppointmentId}", appointmentId);
                 
                 var sql = $"call admin.sp_deleteappointment_ddp({appointmentId})";
-                var d = await Task.Run(() => _db.executeSql(sql, "sp_deleteappointment_ddp"), token);
+                var dbResult = await Task.Run(() => _db.executeSql(sql, "sp_deleteappointment_ddp"), token);
                 
-                if (d == null)
+                if (dbResult == null)
                 {
                     result.Success = false;
                     result.Message = "No response from Dentrix DB.";
                     return result;
                 }
 
-                if (d.TryGetValue("status", out var status) && status?.ToString() == "success")
+                if (dbResult.TryGetValue("status", out var status) && status?.ToString() == "success")
                 {
                     result.Success = true;
                     result.Message = "Appointment deleted successfully";
@@ -674,7 +674,7 @@ namespace ZenleRix.WriteBack
                 else
                 {
                     result.Success = false;
-                    result.Message = $"Dentrix returned: {SerializeResult(d)}";
+                    result.Message = $"Dentrix returned: {SerializeResult(dbResult)}";
                     return result;
                 }
             }
@@ -716,16 +716,16 @@ namespace ZenleRix.WriteBack
                 Log.Information("[DentrixWrite] Calling sp_breakappointment_ddp for appointment {AppointmentId}", appointmentId);
                 
                 var sql = $"call admin.sp_breakappointment_ddp({appointmentId})";
-                var d = await Task.Run(() => _db.executeSql(sql, "sp_breakappointment_ddp"), token);
+                var dbResult = await Task.Run(() => _db.executeSql(sql, "sp_breakappointment_ddp"), token);
                 
-                if (d == null)
+                if (dbResult == null)
                 {
                     result.Success = false;
                     result.Message = "No response from Dentrix DB.";
                     return result;
                 }
 
-                if (d.TryGetValue("status", out var status) && status?.ToString() == "success")
+                if (dbResult.TryGetValue("status", out var status) && status?.ToString() == "success")
                 {
                     result.Success = true;
                     result.Message = "Appointment broken successfully (moved to Unscheduled List)";
@@ -735,7 +735,7 @@ namespace ZenleRix.WriteBack
                 else
                 {
                     result.Success = false;
-                    result.Message = $"Dentrix returned: {SerializeResult(d)}";
+                    result.Message = $"Dentrix returned: {SerializeResult(dbResult)}";
                     return result;
                 }
             }
@@ -764,17 +764,17 @@ namespace ZenleRix.WriteBack
             }
         }
 
-        private static string SerializeResult(Dictionary<string, object> d)
+        private static string SerializeResult(Dictionary<string, object> dbResult)
         {
             try
             {
-                return JsonConvert.SerializeObject(d);
+                return JsonConvert.SerializeObject(dbResult);
             }
             catch
             {
                 // If JSON serialization fails, Dictionary.ToString is used, which gives only the
                 // type name.
-                return d.ToString();
+                return dbResult.ToString();
             }
         }
 
@@ -809,11 +809,11 @@ namespace ZenleRix.WriteBack
             var sql = $"select proccodeid AS id, adacode AS ada_code FROM admin.proccode WHERE category <> 999 AND diagcode = 0 AND adacode IN ({inClause})";
 
             var caller = "proccode_lookup";
-            var d = await Task.Run(() => _db.executeSql(sql, caller), token);
-            if (d == null)
+            var dbResult = await Task.Run(() => _db.executeSql(sql, caller), token);
+            if (dbResult == null)
                 return resultMap;
-            d = d[caller] as Dictionary<string, object>;
-            if (!(d[caller] is List<Dictionary<string, object>> rows) || rows.Count == 0)
+            dbResult = dbResult[caller] as Dictionary<string, object>;
+            if (!(dbResult[caller] is List<Dictionary<string, object>> rows) || rows.Count == 0)
                 return resultMap;
 
             foreach (var row in rows)
